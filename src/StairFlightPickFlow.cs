@@ -13,6 +13,6 @@ using System; using System.Collections.Generic; using System.Linq; using ObtaVio
   var decision=input.Review(flight,parameters);waist=ExistingStair.Waist(flight);landing=flight.LandingThickness;lowerLanding=flight.LowerLandingThickness;upperLanding=flight.UpperLandingThickness;
   // PlanAgain restarts from the plan; any other non-accept decision re-reads the soffit, keeping
   // the plan points.
-  if(decision==StairPickDecision.Accept)return flight;if(decision==StairPickDecision.PlanAgain){step=0;section=null;lowerEdge=upperEdge=null;}else{step=3;section=null;lowerEdge=upperEdge=null;}}
+  if(decision==StairPickDecision.Use)return flight;if(decision==StairPickDecision.PlanAgain){step=0;section=null;lowerEdge=upperEdge=null;}else{step=3;section=null;lowerEdge=upperEdge=null;}}
   catch(StairPickBackException){if(step==0)throw new OperationCanceledException();if(step<=3){step--;if(step<3)while(points.Count>step)points.RemoveAt(points.Count-1);section=null;lowerEdge=upperEdge=null;}else if(step==4){step=3;section=null;lowerEdge=upperEdge=null;}else if(step==5){step=4;lowerEdge=upperEdge=null;}else step=3;}}}
 }

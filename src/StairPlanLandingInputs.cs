@@ -19,11 +19,14 @@ using System; using System.Collections.Generic; using System.Linq; using ObtaVio
  foreach(var item in previous.Where(b=>hooked||b.Item3)){double minimum=double.MaxValue;for(int i=0;i<stations.Count;i++)for(int j=0;j<item.Item2.Count;j++)minimum=Math.Min(minimum,Math.Abs(stations.FirstOffset+i*stations.ActualSpacing-item.Item2.FirstOffset-j*item.Item2.ActualSpacing));
   // The clear gap needed is half of each diameter plus max(25, larger diameter). The remaining
   // in-section clearance is sqrt(required² - minimum²): required 41 and minimum 9 give 40.
-  double required=(bar.Diameter+item.Item1.Diameter)/2+Math.Max(25,Math.Max(bar.Diameter,item.Item1.Diameter));if(minimum>=required)continue;var hookPoints=ExistingStairSection.Samples(bar.Vertices,2),otherPoints=ExistingStairSection.Samples(item.Item1.Vertices,2);double reach=Math.Sqrt(required*required-minimum*minimum);
+  double required=(bar.Diameter+item.Item1.Diameter)/2+Math.Max(25,Math.Max(bar.Diameter,item.Item1.Diameter));if(minimum>=required)continue;List<V3> hookPoints=ExistingStairSection.Samples(bar.Vertices,2),otherPoints=ExistingStairSection.Samples(item.Item1.Vertices,2);double reach=Math.Sqrt(required*required-minimum*minimum);
   // Only hook samples lying beyond the sloping run (before Soffit[1] or past Soffit[2]) are
   // tested. Points along the flight itself are shared by design.
   foreach(var q in hookPoints.Where(q=>{double along=(q.X-join.X)*sign;return along<0||along>run;}))for(int i=1;i<otherPoints.Count;i++)if(Distance(q,otherPoints[i-1],otherPoints[i])<reach+.01)throw new ArgumentException(flight.Name+": the landing bend clashes with another flight main-bar layer. Review the selected ends, bend dimensions or bar arrangement; shortening a tail is not assumed to preserve anchorage capacity.");}}
 } public sealed class StairPickBackException:Exception{} public sealed class StairPickSegment{public V3 Start{ get; set; } public V3 End{ get; set; } public string Handle{ get; set; }public string Signature{ get; set; }public bool Curved{ get; set; }}
+ public enum StairPickStep{PlanStart,PlanEnd,PlanWidth,SectionLine,SectionLowerEnd,SectionUpperEnd,LowerLanding,UpperLanding,LandingSection,LandingSide}
+ public enum StairPickDecision{Use,PlanAgain,SectionAgain}
+ public interface IStairFlightPickInput{V3 Point(StairPickStep step,IList<V3> plan,StairSectionChoice section);StairSectionChoice Section(IList<V3> plan);StairPickDecision Review(ExistingStairFlight flight,DogLegStairParameters parameters);}
  public sealed class StairSectionChoice{public V3 Lower{ get; set; } public V3 Upper{ get; set; } public V3? LowerEdge{ get; set; } public V3? UpperEdge{ get; set; }
   public List<StairSourceReference> Sources{ get; set; }=new List<StairSourceReference>();}
  public static class StairPickGeometry{

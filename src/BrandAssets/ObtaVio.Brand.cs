@@ -37,7 +37,7 @@ namespace ObtaVio.BrandAssets
                 dc.PushTransform(new ScaleTransform(1.3, 1.3));
                 Pen pen = new Pen(accent, 2.3);
                 pen.LineJoin = PenLineJoin.Round;
-                dc.DrawGeometry(null, pen, Geometry.Parse(GeometryData));
+                dc.DrawGeometry(null, pen, System.Windows.Media.Geometry.Parse(GeometryData));
                 dc.Pop();
                 dc.Pop();
             }

@@ -111,7 +111,7 @@ namespace ObtaVio.Geometry
                 // A bulge is the tangent of a quarter of the included angle, so the arc sweeps
                 // 4·atan(bulge); for example, bulge 1 gives a half circle (π).
                 double angle = 4 * Math.Atan(a.Bulge), dist = (b.Point - a.Point).Length;
-                var u = (b.Point - a.Point).Unit(), n = Left(u);
+                V3 u = (b.Point - a.Point).Unit(), n = Left(u);
                 // The centre sits on the chord's left normal at dist·(1 − b²)/(4b) from the chord
                 // midpoint; b = 1 gives 0, so the centre is the midpoint of a half circle.
                 var centre = (a.Point + b.Point) * 0.5 + n * (dist * (1 - a.Bulge * a.Bulge) / (4 * a.Bulge));

@@ -56,7 +56,7 @@ public static partial class MemberDetail
             // The bar length is floored to a multiple of 10 mm, measured up from the bottom end.
             var control = WizardBars.Corners(new[] { new V3(points[0].X - sectionX, bottom, 0), new V3(points[0].X - sectionX, bottom + Math.Floor((top - bottom) / 10) * 10, 0) }, main);
             var bar = new Bar { Member = p.Member, DetailRole = "Main-Circular", Diameter = d, Cover = cover, Quantity = qty, Shape = "Straight", ShapeCode = "20", Standard = "SANS 282:2011", PositionCode = "VERTICAL", Origin = control[0], AxisX = new V3(0, 1, 0), AxisY = new V3(-1, 0, 0), Vertices = Path(control), Dimensions = new() { (control[1] - control[0]).Length } };
-            WizardBars.Finish(bar, main, control);
+            WizardBars.Finish(bar, main, control, 0, 0);
             // The bar count is fixed by the ring, so later edits cannot redistribute it by
             // spacing.
             bar.Wizard.DistributeBySpacing = false; bar.Wizard.QuantityLocked = true;
@@ -155,7 +155,7 @@ public static partial class MemberDetail
                 if (link.Quantity is int quantityL) { var distL = Distribution.Compute(p.Height, cover, diameter, p.LinkSpacing, true, quantityL); stations = Enumerable.Range(0, distL.Count).Select(i => distL.FirstOffset + i * distL.ActualSpacing).ToList(); }
                 var path = Shapes.Place(Shapes.Create("RectangularLink", geometricWidth, geometricDepth, 0, radius), origin, new(1, 0, 0), new(0, 1, 0));
                 var inner = new Bar { Member = p.Member, DetailRole = role, Diameter = diameter, Grade = "R", Cover = cover, Shape = "RectangularLink", Closed = true, Quantity = stations.Count, Location = "LINKS", Layer = "SB-LINKS", PositionCode = "INNER LINKS", Origin = origin, Vertices = path, Dimensions = new() { geometricWidth, geometricDepth, 0 }, Remarks = "Geometric inner hoop; verify restraint and closure for the project" };
-                WizardBars.Finish(inner, link, corners, radius);
+                WizardBars.Finish(inner, link, corners, radius, p.LinkSpacing);
                 if (p.SchedulingStandard == "BS 8666:2020") inner.Grade = link.Grade ?? p.BritishSteelNotation;
                 BeamLinks.Configure(inner, new BeamParameters { SchedulingStandard = p.SchedulingStandard }, geometricWidth, geometricDepth);
                 path = inner.Vertices;

@@ -130,7 +130,7 @@ public static partial class MemberDetail
             var corners = WizardBars.Corners(new[] { new V3(x, bottom, 0), new V3(x, bottom + area, 0) }, b);
             area = (corners.Last() - corners[0]).Length;
             var bar = new Bar { Member = p.Member, DetailRole = role, Shape = "Straight", ShapeCode = "20", Standard = "SANS 282:2011", Diameter = d, Cover = cover, Quantity = qty, PositionCode = "VERTICAL", Origin = corners[0], AxisX = new V3(0, 1, 0), AxisY = new V3(-1, 0, 0), Vertices = Path(corners), Dimensions = new() { area } };
-            WizardBars.Finish(bar, b, corners);
+            WizardBars.Finish(bar, b, corners, 0, 0);
             bar.Wizard.DistributeBySpacing = false; bar.Wizard.QuantityLocked = true;
             var elevation = points.Select(q => Path(corners.Select(v => v + new V3(q.X - sectionX - x, 0, 0)))).ToList();
             View(bar, "Elevation", elevation, null, new V3(p.Width + 300, p.Height - 350 - face * 350, 0));

@@ -122,7 +122,7 @@ namespace ObtaVio.Geometry {
             // Titles go 3 text heights above each view's current extent, so they must be placed
             // after the labels and before the views are arranged.
             foreach (var name in new[]{Section,Stem,Top,Bottom}) { double yy=Bounds(scene,name,h)[3]; Note(scene,name,name==Section?p.Member+" / SECTION A-A":name==Stem?"STEM / BOTH FACES":name.ToUpperInvariant(),new V3(name==Section?0:0,yy+3*h,0)); }
-            double l=Math.Max(800,8*h); var b0=Bounds(scene,Section,h), s1=Bounds(scene,Stem,h);
+            double l=Math.Max(800,8*h); double[] b0=Bounds(scene,Section,h), s1=Bounds(scene,Stem,h);
             // The stem view goes to the right of the section with their tops aligned. The top and
             // bottom plans then go below both, side by side, separated by the gap l.
             Shift(scene,Stem,new V3(b0[2]+l-s1[0],b0[3]-s1[3],0));

@@ -56,6 +56,7 @@ public IEnumerable<string[]> Metadata(){yield return new[]{"STATUS",Status};yiel
 // null values and ones that read "Unspecified".
 foreach(var fact in typeof(ConcreteDesignInputs).GetProperties().Where(p=>p.Name!="DesignReference")){var value=fact.GetValue(DetailingInputs.Concrete??new ConcreteDesignInputs());if(value!=null&&Convert.ToString(value)!="Unspecified")yield return new[]{"Default "+fact.Name,Convert.ToString(value,CultureInfo.InvariantCulture)};}
 foreach(var issue in Findings)yield return new[]{issue.Severity+" "+issue.Code,issue.Member+" / "+issue.Marks+": "+issue.Message};}}
+public enum ScheduleInk{Data,Heading,Footer}
 public sealed class ScheduleGridCell{public object Value{get;set;}="";public ScheduleInk Ink{get;set;}public bool Mass{get;set;}}
 public sealed class ScheduleGridRow{public List<ScheduleGridCell>Cells{get;set;}=new List<ScheduleGridCell>();public bool Merge{get;set;}public bool Left{get;set;}public bool Review{get;set;}public bool Small{get;set;}}
 public sealed class ScheduleGrid{public List<ScheduleGridRow>Rows{get;private set;}=new List<ScheduleGridRow>();public int Columns{get;private set;}public int MassColumn=>Columns-1;public int SummaryRow{get;private set;}public int TotalRow{get;private set;}

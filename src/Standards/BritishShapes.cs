@@ -224,7 +224,7 @@ namespace ObtaVio.Standards {
             // bend is the centreline radius, r + d/2; for d = 12 that is 24 + 6 = 30. tang =
             // tan(pi/8) is the polyline bulge of a 90 degree arc.
             Func<int, double> at = i => b.Dimensions.Count > i ? b.Dimensions[i] : 0d; double A = at(0), B = at(1), C = at(2), D = at(3), E = at(4), F = at(5), x = b.Diameter, bend = MinimumRadius(x) + x / 2, tang = Math.Tan(Math.PI / 8); Func<double, double, V3> p = (a, c) => new V3(a, c, 0);
-            if (b.ShapeCode == "00" || b.ShapeCode == "01") return Shapes.Create("Straight", A);
+            if (b.ShapeCode == "00" || b.ShapeCode == "01") return Shapes.Create("Straight", A, 0, 0, 0);
             if (b.ShapeCode == "11" || b.ShapeCode == "12") return Shapes.Create("L", A - x / 2, B - x / 2, 0, b.ShapeCode == "12" ? b.BendRadius : bend);
             if (b.ShapeCode == "21") return Shapes.Create("U", A - x / 2, B - x, C - x / 2, bend);
             if (b.ShapeCode == "23") return Fillet(new[] { p(0, A - x / 2), p(0, 0), p(B - x, 0), p(B - x, -C + x / 2) }, bend, x);
