@@ -364,10 +364,10 @@ namespace ObtaVio.AutoCAD
             {
                 LicenseGate.Require(true);
                 Plugin.EnsureRuntime(); EnsureProjectCode(name);
-                ObtaVio.UI.CommandDialogs.Execute(name, action);
+                CommandDialogs.Execute(name, action);
             }
             catch (System.OperationCanceledException) { }
-            catch (Exception ex) { ObtaVio.UI.CommandDialogs.Report("Unable to complete " + name, ex.Message); }
+            catch (Exception ex) { CommandDialogs.Report("Unable to complete " + name, ex.Message); }
         }
         public static void Run(Action action)
         {

@@ -86,7 +86,7 @@ public static class ExistingStairWorkflow
         while (true)
         {
         picker.Pause();
-        var thickness = WizardFields.Number("Thickness", "Flat landing slab thickness mm", landing.Thickness, min: false);
+        var thickness = WizardFields.Number("Thickness", "Flat landing slab thickness mm", landing.Thickness, zero: false);
         var section = WizardFields.Choice("Section", "Also show this landing in a section?", previous?.HasSection == true ? "Yes" : "No", "No", "Yes");
         var dialog = new ParameterDialog("Check this flat landing", "The three points were picked in PLAN. Add a section view if you need to show the landing bars from the side.", new[] { thickness, section }, "Use this landing");
         if (AcadApp.ShowModalWindow(dialog) != true) throw new OperationCanceledException();
@@ -99,7 +99,7 @@ public static class ExistingStairWorkflow
             List<V3> line;
             try { line = picker.LandingSection(landing.Sources); } catch (ObtaVio.Geometry.StairPickBackException) { back = true; break; }
             landing.SectionStart = line[0]; landing.SectionEnd = line[1];
-            try { landing.ConcreteSide = picker.Point(ObtaVio.Geometry.StairPickStep.LandingSide); return landing; } catch (ObtaVio.Geometry.StairPickBackException) { }
+            try { landing.ConcreteSide = picker.Point(ObtaVio.Geometry.StairPickStep.LandingSide, null, null); return landing; } catch (ObtaVio.Geometry.StairPickBackException) { }
         }
         if (back) continue;
         }
@@ -144,10 +144,10 @@ public static class ExistingStairWorkflow
                 else if (dialog.PickRequest == "Landing") layout.Landings.Add(PickLanding(definition));
                 else if (dialog.PickRequest == "Remove") { if (flight != null) layout.Flights.Remove(flight); if (landing != null) layout.Landings.Remove(landing); if (beam != null) { foreach (var f in layout.Flights) { if (f.LowerBeamId == beam.Id) f.LowerBeamId = ""; if (f.UpperBeamId == beam.Id) f.UpperBeamId = ""; } layout.Beams.Remove(beam); } }
                 else if (dialog.PickRequest == "Repick") { if (flight != null) layout.Flights[layout.Flights.IndexOf(flight)] = PickFlight(definition, flight); else if (landing != null) layout.Landings[layout.Landings.IndexOf(landing)] = PickLanding(definition, landing); else if (beam != null) layout.Beams[layout.Beams.IndexOf(beam)] = StairDrawingWorkflow.PickBeam(definition, beam); }
-                else if (dialog.PickRequest == "Thickness") { var fields = flight != null ? new[] { WizardFields.Number("Waist", "Sloping stair slab thickness mm", ObtaVio.Geometry.ExistingStair.Waist(flight), min: false), WizardFields.Number("Lower", "Lower landing slab thickness mm", ObtaVio.Geometry.ExistingStairSection.Thickness(flight, false), min: false), WizardFields.Number("Upper", "Upper landing slab thickness mm", ObtaVio.Geometry.ExistingStairSection.Thickness(flight, true), min: false) } : new[] { WizardFields.Number("Landing", "Flat landing slab thickness mm", landing.Thickness, min: false) }; var sizeDialog = new ParameterDialog("Edit slab sizes", "Use the concrete thicknesses shown on the drawing. Lower and upper landings may have different thicknesses.", fields, "Apply"); if (AcadApp.ShowModalWindow(sizeDialog) == true) { if (flight != null) { flight.LowerLandingThickness = double.Parse(sizeDialog.Values["Lower"], CultureInfo.InvariantCulture); flight.UpperLandingThickness = double.Parse(sizeDialog.Values["Upper"], CultureInfo.InvariantCulture); flight.WaistPoint = ObtaVio.Geometry.StairPickGeometry.WaistPoint(flight.Soffit[1], flight.Soffit[2], double.Parse(sizeDialog.Values["Waist"], CultureInfo.InvariantCulture)); } else landing.Thickness = double.Parse(sizeDialog.Values["Landing"], CultureInfo.InvariantCulture); } }
+                else if (dialog.PickRequest == "Thickness") { var fields = flight != null ? new[] { WizardFields.Number("Waist", "Sloping stair slab thickness mm", ObtaVio.Geometry.ExistingStair.Waist(flight), zero: false), WizardFields.Number("Lower", "Lower landing slab thickness mm", ObtaVio.Geometry.ExistingStairSection.Thickness(flight, false), zero: false), WizardFields.Number("Upper", "Upper landing slab thickness mm", ObtaVio.Geometry.ExistingStairSection.Thickness(flight, true), zero: false) } : new[] { WizardFields.Number("Landing", "Flat landing slab thickness mm", landing.Thickness, zero: false) }; var sizeDialog = new ParameterDialog("Edit slab sizes", "Use the concrete thicknesses shown on the drawing. Lower and upper landings may have different thicknesses.", fields, "Apply"); if (AcadApp.ShowModalWindow(sizeDialog) == true) { if (flight != null) { flight.LowerLandingThickness = double.Parse(sizeDialog.Values["Lower"], CultureInfo.InvariantCulture); flight.UpperLandingThickness = double.Parse(sizeDialog.Values["Upper"], CultureInfo.InvariantCulture); flight.WaistPoint = ObtaVio.Geometry.StairPickGeometry.WaistPoint(flight.Soffit[1], flight.Soffit[2], double.Parse(sizeDialog.Values["Waist"], CultureInfo.InvariantCulture)); } else landing.Thickness = double.Parse(sizeDialog.Values["Landing"], CultureInfo.InvariantCulture); } }
             }
             catch (OperationCanceledException) { }
-            catch (Exception ex) { CommandDialogs.Report("Existing stair mapping", ex.Message); }
+            catch (System.Exception ex) { CommandDialogs.Report("Existing stair mapping", ex.Message); }
         }
     }
 }

@@ -8,6 +8,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using ObtaVio.Core;
 using ObtaVio.Geometry;
+using ObtaVio.UI;
 using TextStyleTableRecord = Autodesk.AutoCAD.DatabaseServices.TextStyleTableRecord;
 using DocumentApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace ObtaVio.AutoCAD;

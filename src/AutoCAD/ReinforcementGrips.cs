@@ -4,12 +4,12 @@ using Autodesk.AutoCAD.Geometry;
 using ObtaVio.Core;
 using ObtaVio.Geometry;
 using ObtaVio.Standards;
-using ObtaVio.Vault;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace ObtaVio.AutoCAD {
+public enum RebarGripRole { Move, Callout, Start, End, RangeStart, RangeEnd, Depth, EndDepth, Anchor, BoxCorner }
 public sealed class RebarGripPoint { public string Owner { get; set; } public string ViewName { get; set; } public RebarGripRole Role { get; set; } public Point3d Point { get; set; } public string Tooltip { get; set; } public int PathIndex { get; set; } = -1; }
 public sealed class RebarGripPlan { public Bar Bar; public BarGroup Group; public V3 LabelPosition, Delta; public BarSetEdit WizardEdit; }
 
@@ -103,16 +103,16 @@ public sealed class RebarGripModel {
     if(!p.Ends)throw new ArgumentException("This set has no free end grip.");
     // The drag is projected on the end's tangent, then divided by the view scale to turn drawing
     // distance into bar distance.
-    bool start=role==RebarGripRole.Start;double along=V3.Dot(d,start?p.StartTangent:p.EndTangent)/(start?p.StartScale:p.EndScale);
+    bool start=role==RebarGripRole.Start;double moved=V3.Dot(d,start?p.StartTangent:p.EndTangent)/(start?p.StartScale:p.EndScale);
     // Wizard end drags snap to whole steps of 5 when the bar follows British rules and 10
     // otherwise, e.g. a raw 23 becomes 25 or 20 respectively.
-    double step=StandardService.IsBritish(Bar)?5:10;along=Math.Round(along/step,MidpointRounding.AwayFromZero)*step;
-    ObtaVio.Geometry.WizardBars.ExtendLeg(edit,start,start?p.StartLeg:p.EndLeg,Bar.Wizard.ControlPoints.Count-2,along);
+    double step=StandardService.IsBritish(Bar)?5:10;moved=Math.Round(moved/step,MidpointRounding.AwayFromZero)*step;
+    ObtaVio.Geometry.WizardBars.ExtendLeg(edit,start,start?p.StartLeg:p.EndLeg,Bar.Wizard.ControlPoints.Count-2,moved);
    }else if(role==RebarGripRole.RangeStart||role==RebarGripRole.RangeEnd){
     if(!p.Range)throw new ArgumentException("This set has no distribution range.");
     // A drag toward the range start must lengthen that side, so the start extension takes the
     // negated projection while the end extension takes it as is.
-    double along=V3.Dot(d,(p.RangeEnd-p.RangeStart).Unit())/p.RangeScale;if(role==RebarGripRole.RangeStart)edit.RangeStartExtension-=along;else edit.RangeEndExtension+=along;
+    double moved=V3.Dot(d,(p.RangeEnd-p.RangeStart).Unit())/p.RangeScale;if(role==RebarGripRole.RangeStart)edit.RangeStartExtension-=moved;else edit.RangeEndExtension+=moved;
    }else throw new ArgumentException("This grip does not apply to this wizard set.");
    plan.WizardEdit=edit;plan.Bar=WizardSceneStore.PlacedPreview(Definition,Bar,WizardSetEditing.Preview(Definition,edit));
    return plan;

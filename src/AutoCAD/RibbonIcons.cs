@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.Windows;
 using ObtaVio.Core;
-using ObtaVio.Schedule;
 using ObtaVio.UI;
 
 namespace ObtaVio.AutoCAD

@@ -17,8 +17,7 @@ public static partial class Store {
         var bars = Bars(tr, db);
         var groups = Groups(tr, db);
         var variants = groups.Where(g => g.UseTemplateShape)
-            .ToDictionary(g => g.Id, g => g.Bars.Select(r => g.Columns().FirstOrDefault(c => c.Fabrication)
-                ?.Children.FirstOrDefault(b => b.BarId == r.BarId)?.Mark ?? r.Mark).ToList());
+            .ToDictionary(g => g.Id, g => bars.Where(b => b.Data.GroupId == g.Id).Select(b => BarWorkflow.FabricationKey(b.Data)).Distinct().ToList());
         foreach (var group in groups.Where(g => g.UseTemplateShape))
             group.VariantMarks.Clear();
         var schedule = new ScheduleService().Build(bars.Select(b => b.Data), Settings(tr, db));
@@ -26,12 +25,12 @@ public static partial class Store {
             // Marks run consecutively from first in schedule order, for example prefix "A" and
             // first 5 give A5, A6, A7 for three rows.
             var mark = prefix + first++;
-            foreach (var binding in bars.Where(b => row.Bars.Any(bar => bar.Id == b.Data.Id))) {
-                var group = groups.FirstOrDefault(g => Bind(g, tr, db).Contains(binding));
+            foreach (var binding in bars.Where(b => row.BarIds.Contains(b.Data.Id))) {
+                var group = groups.FirstOrDefault(g => g.Id == binding.Data.GroupId);
                 if (group != null) {
                     if (group.UseTemplateShape) {
-                        // Variant marks are keyed by the bar's position in the group's
-                        // fabrication-column order captured before the marks were cleared. A bar
+                        // Variant marks are keyed by the bar's variant index: the group's
+                        // fabrication keys in the order the group numbers them. A bar
                         // whose fabrication key is not in that list means the group is out of step
                         // with its bars.
                         int index = variants[group.Id].IndexOf(BarWorkflow.FabricationKey(binding.Data));

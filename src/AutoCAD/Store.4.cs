@@ -252,7 +252,7 @@ namespace ObtaVio.AutoCAD
             return poly.ObjectId;
         }
 
-        public static void UpdateBar(Transaction tr, Database db, Binding binding, Bar bar, Settings settings, bool geometry)
+        public static void UpdateBar(Transaction tr, Database db, Binding binding, Bar bar, Settings settings, bool geometry = true)
         {
             var poly = (Polyline)tr.GetObject(binding.EntityId, OpenMode.ForWrite);
             Layer(tr, db, bar.Layer, settings);

@@ -83,7 +83,7 @@ namespace ObtaVio.AutoCAD
       // Range handles come after all path and dot handles, so range path i maps to handle
       // Paths.Count+Dots.Count+(i-Paths.Count).
       int handleIndex=range?view.Paths.Count+view.Dots.Count+i-view.Paths.Count:i;
-      if(handleIndex>=view.Handles.Count||Store.ByHandle(db,view.Handles[handleIndex]) is not ObjectId id||id.IsNull||id.IsErased||tr.GetObject(id,OpenMode.ForRead) is not Polyline linked||!linked.Visible)continue;
+      if(handleIndex>=view.Handles.Count||!(Store.ByHandle(db,view.Handles[handleIndex]) is var id)||id.IsNull||id.IsErased||tr.GetObject(id,OpenMode.ForRead) is not Polyline linked||!linked.Visible)continue;
       var before=stored[i];var after=Points(linked);if(Equal(before,after)||Rigid(before,after))continue;
       if(change==null){
        // If the definition cannot be found the rest of this bar's views are abandoned and no

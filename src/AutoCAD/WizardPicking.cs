@@ -3,7 +3,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using ObtaVio.Core;
-using ObtaVio.Native;
 using ObtaVio.UI;
 using System;
 using System.Linq;

@@ -2,7 +2,6 @@ using System;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.EditorInput;
-using ObtaVio.Native;
 using ObtaVio.UI;
 using acadApp=Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace ObtaVio.AutoCAD

@@ -161,7 +161,7 @@ namespace ObtaVio.AutoCAD
                 bar.Mark = mark;
                 bar.DetailId = definition.Id;
                 Transform(bar, q => Point(definition, q), q => Vector(definition, q));
-                Bar ownerOld;
+                Binding ownerOld;
                 if (existing.TryGetValue(bar.DetailRole, out ownerOld))
                 {
                     Bar before;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Win32;
 using ObtaVio.Core;
-using ObtaVio.Documentation;
 using ObtaVio.Geometry;
 using ObtaVio.Scheduling;
 using System.Windows;
