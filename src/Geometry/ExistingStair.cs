@@ -324,7 +324,7 @@ namespace ObtaVio.Geometry
             return bar;
         }
 
-        static void View(Bar b, string name, System.Collections.Generic.List<System.Collections.Generic.List<Vertex>> paths,
+        internal static void View(Bar b, string name, System.Collections.Generic.List<System.Collections.Generic.List<Vertex>> paths,
             System.Collections.Generic.List<V3> dots, V3 label, V3 tip, bool plan = false)
         {
             b.DetailViews.Add(new RebarDetailView
@@ -341,7 +341,7 @@ namespace ObtaVio.Geometry
             });
         }
 
-        static void PlanView(Bar bar, string name, System.Collections.Generic.List<System.Collections.Generic.List<Vertex>> paths,
+        internal static void PlanView(Bar bar, string name, System.Collections.Generic.List<System.Collections.Generic.List<Vertex>> paths,
             V3 label, bool all, double fraction, System.Collections.Generic.IEnumerable<V3> projectedControls = null)
         {
             if (paths.Count == 0) throw new ArgumentException("No bars fit in " + name + ".");
