@@ -262,8 +262,10 @@ public static class CommandDialogs
         // The message always goes to the command line. The modal report is added only on the
         // desktop.
         Commands.Doc.Editor.WriteMessage("\n"+message);
-        if(Commands.IsDesktop)AcadApplication.ShowModalWindow(new ReportDialog(title,message));
+        if(Commands.IsDesktop)ShowReport(title,message);
     }
+    // Kept apart so hosts without WPF can run Report.
+    static void ShowReport(string title,string message)=>AcadApplication.ShowModalWindow(new ReportDialog(title,message));
     public static string Choice(string title,string description,string key,string choices,string value,
         string accept="Continue")
     {
@@ -321,7 +323,7 @@ public class ShapePlacementPreview:DrawJig
         preview=bar.Copy();
         // Local geometry is built once. Each cursor move only re-places it at the new origin along
         // the bar's axes.
-        local=new StandardService().CreateGeometry(bar);
+        local=StandardService.IsBritish(bar)?BritishShapes.CreateGeometry(bar):new StandardService().CreateGeometry(bar);
         // Placing at the origin first gives the ghost valid geometry before the first sample
         // arrives.
         Update(Point3d.Origin);

@@ -241,9 +241,11 @@ namespace ObtaVio.AutoCAD
                     Choices = BritishShapes.Codes, Value = preferredCode ?? "11" } };
                 if (IsDesktop)
                 {
-                    if (Application.ShowModalWindow(new ParameterDialog("British shape catalogue",
+                    if (!Catalogue()) return;
+                    // Local functions keep the dialogs out of this method, so hosts without WPF run it.
+                    bool Catalogue() => Application.ShowModalWindow(new ParameterDialog("British shape catalogue",
                         "Choose a shape to draw. To code a bar already in the drawing, choose Schedule existing bar.",
-                        fields, "Continue")) != true) return;
+                        fields, "Continue")) == true;
                 }
                 else foreach (var field in fields) field.Value = Text(field.Label, field.Value);
                 // fields[0] is the action and fields[1] is the code. Both reads depend on the list
@@ -282,6 +284,15 @@ namespace ObtaVio.AutoCAD
                 Dictionary<string, string> values;
                 if (IsDesktop)
                 {
+                    values = Dialog(); if (values == null) return;
+                }
+                else
+                {
+                    foreach (var field in inputFields) field.Value = Text(field.Label, field.Value);
+                    values = inputFields.ToDictionary(f => f.Key, f => f.Normalize());
+                }
+                Dictionary<string, string> Dialog()
+                {
                     var dialog = new ParameterDialog("BS shape " + code + " — " + shape.Name,
                         "Enter the bending dimensions in mm. " + (shape.Spatial ? "Use a dimensioned spatial drawing. " : "") +
                         "Mark the dimensional review Checked only after verifying the detail.",
@@ -293,13 +304,8 @@ namespace ObtaVio.AutoCAD
                         try { BritishShapeInputs.Parse(source, code, valueSet, generate); return null; }
                         catch (Exception ex) { return ex.Message; }
                     };
-                    if (Application.ShowModalWindow(dialog) != true) return;
-                    values = dialog.Values;
-                }
-                else
-                {
-                    foreach (var field in inputFields) field.Value = Text(field.Label, field.Value);
-                    values = inputFields.ToDictionary(f => f.Key, f => f.Normalize());
+                    if (Application.ShowModalWindow(dialog) != true) return null;
+                    return dialog.Values;
                 }
                 // The accepted values are parsed once more to build the bar that is actually
                 // committed.

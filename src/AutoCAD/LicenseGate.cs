@@ -54,6 +54,11 @@ public static class LicenseGate
     public static void Show()
     {
         if(!Commands.IsDesktop){Commands.Doc?.Editor.WriteMessage("\nRun SBARLICENSE in graphical AutoCAD to sign in.");return;}
+        ShowWindow();
+    }
+    // Kept apart so hosts without WPF can run Show.
+    static void ShowWindow()
+    {
         var win=new Window{Title="OBTAVIO — Licence manager",Width=480,Height=650,MaxHeight=SystemParameters.WorkArea.Height*.9,ResizeMode=ResizeMode.NoResize,WindowStartupLocation=WindowStartupLocation.CenterOwner,Icon=ObtaVio.UI.Branding.Logo};
         var panel=new StackPanel{Margin=new Thickness(24)};
         win.Content=new ScrollViewer{Content=panel,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};

@@ -240,7 +240,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 }
                 catch (Runtime.Exception) { return double.MaxValue; }
             }
-            return Entities().Where(allowed).Select(e => (Entity: e, Gap: Gap(e))).Where(x => x.Gap <= 1).OrderBy(x => x.Gap).Select(x => x.Entity).FirstOrDefault();
+            return Entities().Where(e => e.Visible && allowed(e)).Select(e => (Entity: e, Gap: Gap(e))).Where(x => x.Gap <= 1).OrderBy(x => x.Gap).Select(x => x.Entity).FirstOrDefault();
         }
         public PromptEntityResult GetEntity(string message) => GetEntity(new PromptEntityOptions(message));
         public PromptEntityResult GetEntity(PromptEntityOptions options)
