@@ -1263,10 +1263,15 @@ namespace ObtaVio.AutoCAD
                 string file;
                 if (IsDesktop)
                 {
+                    file = Save(); if (file == null) return;
+                    // Local functions keep the dialogs out of this method, so hosts without WPF run it.
+                    string Save()
+                    {
                     var dialog = new Microsoft.Win32.SaveFileDialog { Filter = extension.ToUpperInvariant() + " files (*." + extension + ")|*." + extension,
                         DefaultExt = extension, FileName = "ObtaVio-schedule." + extension, Title = "Export OBTAVIO schedule" };
-                    if (dialog.ShowDialog() != true) return;
-                    file = dialog.FileName;
+                    if (dialog.ShowDialog() != true) return null;
+                    return dialog.FileName;
+                    }
                 }
                 else
                 {
@@ -1306,6 +1311,10 @@ namespace ObtaVio.AutoCAD
                     Dictionary<string, string> values;
                     if (IsDesktop)
                     {
+                        values = Dialog(); if (values == null) return;
+                        // Local functions keep the dialogs out of this method, so hosts without WPF run it.
+                        Dictionary<string, string> Dialog()
+                        {
                         var dialog = new ParameterDialog("Drawing detailing inputs",
                             "Enter shared material and casting values once. They fill unset values on reinforcement sets; set overrides remain available in Detailing checks. The drawing-wide cover is a minimum for all sets. Blank values stay unset. No design references are needed.", fields, "Save inputs");
                         dialog.ValidateValues = valueSet =>
@@ -1313,8 +1322,9 @@ namespace ObtaVio.AutoCAD
                             try { ProjectDetailingInputs.Parse(settings, valueSet); return null; }
                             catch (Exception ex) { return ex.Message; }
                         };
-                        if (Application.ShowModalWindow(dialog) != true) return;
-                        values = dialog.Values;
+                        if (Application.ShowModalWindow(dialog) != true) return null;
+                        return dialog.Values;
+                        }
                     }
                     else
                     {
@@ -1349,9 +1359,11 @@ namespace ObtaVio.AutoCAD
                     };
                     if (IsDesktop)
                     {
-                        if (Application.ShowModalWindow(new ParameterDialog("Detailing rule basis",
+                        if (!Accepted()) return;
+                        // Local functions keep the dialogs out of this method, so hosts without WPF run it.
+                        bool Accepted() => Application.ShowModalWindow(new ParameterDialog("Detailing rule basis",
                             "Select the project's structural design basis independently of BS/SANS scheduling. SANS 10100-1:2000 and BS 8110-1:1997 have separate numerical rules. Missing design inputs remain not checked.",
-                            fields, "Save")) != true) return;
+                            fields, "Save")) == true;
                     }
                     else
                     {
@@ -1383,6 +1395,10 @@ namespace ObtaVio.AutoCAD
                 Dictionary<string, string> values;
                 if (IsDesktop)
                 {
+                    values = Dialog(); if (values == null) return;
+                    // Local functions keep the dialogs out of this method, so hosts without WPF run it.
+                    Dictionary<string, string> Dialog()
+                    {
                     var dialog = new ParameterDialog("Detailing checks: " + bar.Member + " / " + bar.Mark,
                         "Calculated checks and measured values are automatic. Enter remaining required limits and any unmeasured anchorage or lap overlap. Shared materials are set in Detailing inputs. Blank numeric limits remain unchecked. No design references are required.", fields, "Save checks");
                     dialog.ValidateValues = valueSet =>
@@ -1390,8 +1406,9 @@ namespace ObtaVio.AutoCAD
                         try { ObtaVio.UI.DetailingInputs.Parse(bar, valueSet, inputSettings); return null; }
                         catch (Exception ex) { return ex.Message; }
                     };
-                    if (Application.ShowModalWindow(dialog) != true) return;
-                    values = dialog.Values;
+                    if (Application.ShowModalWindow(dialog) != true) return null;
+                    return dialog.Values;
+                    }
                 }
                 else
                 {
@@ -1456,6 +1473,10 @@ namespace ObtaVio.AutoCAD
                         Doc.Editor.WriteMessage("\nApplied " + appliedWithoutUi + " approved corrections. Use U to undo this batch.");
                         return;
                     }
+                    if (!Reviewed()) return;
+                    // Local functions keep the dialogs out of this method, so hosts without WPF run it.
+                    bool Reviewed()
+                    {
                     var dialog = new DrawingReviewDialog(session.Report, undone);
                     var dialogResult = Application.ShowModalWindow(dialog);
                     if (dialogResult != true)
@@ -1463,7 +1484,7 @@ namespace ObtaVio.AutoCAD
                         // Closing the dialog with a finding to locate zooms to it instead of
                         // applying anything.
                         if (dialog.LocateFinding != null) LocateReview(dialog.LocateFinding);
-                        return;
+                        return false;
                     }
                     try
                     {
@@ -1476,6 +1497,8 @@ namespace ObtaVio.AutoCAD
                     {
                         System.Windows.MessageBox.Show(ex.Message, "Drawing review — no changes saved", MessageBoxButton.OK, MessageBoxImage.Information);
                         undone = null;
+                    }
+                    return true;
                     }
                 }
             });
@@ -1660,9 +1683,11 @@ namespace ObtaVio.AutoCAD
             };
             if (IsDesktop)
             {
-                if (Application.ShowModalWindow(new ParameterDialog("Drawing code — select once",
+                if (!Accepted()) throw new OperationCanceledException();
+                // Local functions keep the dialogs out of this method, so hosts without WPF run it.
+                bool Accepted() => Application.ShowModalWindow(new ParameterDialog("Drawing code — select once",
                     "SANS: SANS 10100 + SANS 282. British: BS 8110 + BS 8666:2020. New reinforcement and optional checks inherit this setting. Existing bars retain their recorded standards.",
-                    new List<ParameterField> { family, spec }, "Use for this drawing")) != true) throw new OperationCanceledException();
+                    new List<ParameterField> { family, spec }, "Use for this drawing")) == true;
             }
             else family.Value = Keyword("Drawing code", "SANS British", family.Value);
             // The specification is set before Select so both are saved together.
@@ -1692,8 +1717,10 @@ namespace ObtaVio.AutoCAD
                     Choices = ReinforcementChecker.Checks, Value = "Steel area" };
                 if (IsDesktop)
                 {
-                    if (Application.ShowModalWindow(new ParameterDialog("Check reinforcement (optional)",
-                        "Select one check for " + bar.Member + " / " + bar.Mark + ". These results do not affect the schedule.", new List<ParameterField> { choice }, "Next")) != true) return;
+                    if (!Accepted()) return;
+                    // Local functions keep the dialogs out of this method, so hosts without WPF run it.
+                    bool Accepted() => Application.ShowModalWindow(new ParameterDialog("Check reinforcement (optional)",
+                        "Select one check for " + bar.Member + " / " + bar.Mark + ". These results do not affect the schedule.", new List<ParameterField> { choice }, "Next")) == true;
                 }
                 else choice.Value = Keyword("Check", "Steel Cover Clear Link Anchorage Lap", "Steel") switch
                 {
@@ -1719,11 +1746,16 @@ namespace ObtaVio.AutoCAD
                 Dictionary<string, string> values;
                 if (IsDesktop)
                 {
+                    values = Dialog(); if (values == null) return;
+                    // Local functions keep the dialogs out of this method, so hosts without WPF run it.
+                    Dictionary<string, string> Dialog()
+                    {
                     var dialog = new ParameterDialog(check + " — " + bar.Member + " / " + bar.Mark,
                         "Enter the numerical requirement to compare with the reinforcement. No design reference is needed.", entries, "Check");
                     dialog.ValidateValues = v => { try { evaluate(v); return null; } catch (Exception ex) { return ex.Message; } };
-                    if (Application.ShowModalWindow(dialog) != true) return;
-                    values = dialog.Values;
+                    if (Application.ShowModalWindow(dialog) != true) return null;
+                    return dialog.Values;
+                    }
                 }
                 else
                 {
@@ -1732,7 +1764,9 @@ namespace ObtaVio.AutoCAD
                 }
                 var result = evaluate(values);
                 Doc.Editor.WriteMessage("\n" + result.Status + ": " + result.Message);
-                if (IsDesktop) MessageBox.Show(result.Message, result.Status + " — reinforcement check", MessageBoxButton.OK, result.Status == "Pass" ? MessageBoxImage.Information : MessageBoxImage.Warning);
+                if (IsDesktop) Show();
+                // Local functions keep the dialogs out of this method, so hosts without WPF run it.
+                void Show() => MessageBox.Show(result.Message, result.Status + " — reinforcement check", MessageBoxButton.OK, result.Status == "Pass" ? MessageBoxImage.Information : MessageBoxImage.Warning);
             });
         }
 

@@ -37,8 +37,18 @@ static class Host
     /// <summary>Runs a command's workflow with the given prompt answers; returns what it printed.</summary>
     public static string Run(string command, params string[] answers) => RunVia(command, null, answers);
 
+    /// <summary>A straight bar drawn with SBAR's core-console prompts.</summary>
+    public static Binding Straight(string from, string to, string quantity = "1", string member = "")
+    {
+        Run("SBAR", member, "", "", "", quantity, "", from, to);
+        return Bars().Last();
+    }
+
     /// <summary>As Run, where the command hands its workflow on to another method of its class first.</summary>
-    public static string RunVia(string command, string workflow, params string[] answers)
+    public static string RunVia(string command, string workflow, params string[] answers) => RunVia(command, workflow, null, answers);
+
+    /// <summary>As RunVia, with the values of the locals the workflow's lambda captures.</summary>
+    public static string RunVia(string command, string workflow, Dictionary<string, object> captured, params string[] answers)
     {
         var lines = new Queue<string>(answers);
         HostConsole.ReadLine = () => lines.Count > 0 ? lines.Dequeue() : null;
@@ -46,7 +56,7 @@ static class Host
         var method = types.Where(t => t.IsPublic).SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static))
             .Single(m => m.GetCustomAttributes<CommandMethodAttribute>().Any(a => a.GlobalName == command));
         var start = Output.ToString().Length;
-        Application.DocumentManager.MdiActiveDocument.Execute(command, () => Workflow(method, workflow)());
+        Application.DocumentManager.MdiActiveDocument.Execute(command, () => Workflow(method, workflow, captured)());
         Assert.Empty(lines);
         return Output.ToString().Substring(start);
     }
@@ -67,7 +77,7 @@ static class Host
         Invoke(typeof(ObtaVio.AutoCAD.Commands).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static), null, args);
 
     /// <summary>The lambda the command method hands to RunCommand, or the method itself when it has none.</summary>
-    static Action Workflow(MethodInfo method, string workflow)
+    static Action Workflow(MethodInfo method, string workflow, Dictionary<string, object> captured)
     {
         var owner = method.DeclaringType; object instance = method.IsStatic ? null : Activator.CreateInstance(owner);
         var prefix = "<" + (workflow ?? method.Name) + ">b__";
@@ -79,7 +89,7 @@ static class Host
         var target = lambda.Type == owner ? instance : lambda.Method.IsStatic ? null : lambda.Type.GetField("<>9", BindingFlags.Static | BindingFlags.Public)?.GetValue(null);
         // A lambda that captures the method's locals lives on a closure object: made here with those
         // locals at their defaults and the command instance as its owner.
-        if (target == null && !lambda.Method.IsStatic) { target = Activator.CreateInstance(lambda.Type, true); lambda.Type.GetField("<>4__this")?.SetValue(target, instance); }
+        if (target == null && !lambda.Method.IsStatic) { target = Activator.CreateInstance(lambda.Type, true); lambda.Type.GetField("<>4__this")?.SetValue(target, instance); foreach (var value in captured ?? new()) lambda.Type.GetField(value.Key).SetValue(target, value.Value); }
         return () => Invoke(lambda.Method, target);
     }
 
