@@ -41,6 +41,21 @@ public class DistributionJobTests
     }
 
     [Fact]
+    public void ReversedAndFannedGroupsShapeTheirBars()
+    {
+        Host.Open();
+        Host.Run("SBARREVERSE", Input.Concat(new[] { "0,0", "1000,0", "0,2000", "", "150", "", "300", "", "" }).ToArray());
+        var reversed = Host.Bars().Select(b => b.Data).ToList();
+        Assert.All(reversed, b => Assert.Equal("L", b.Shape));
+        // Alternate bars turn their return at opposite ends.
+        Assert.NotEqual(reversed[0].Vertices[0].Point.Y > 1000, reversed[1].Vertices[0].Point.Y > 1000);
+        Host.Run("SBARFAN", Input.Concat(new[] { "0,5000", "1000,5000", "0,7000", "", "150", "", "" }).ToArray());
+        var fanned = Host.Bars().Select(b => b.Data).Where(b => b.GroupId != reversed[0].GroupId).ToList();
+        Assert.True(fanned.Count > 1);
+        Assert.Equal(fanned.Count, fanned.Select(b => Math.Round(b.AxisX.X, 6)).Distinct().Count());
+    }
+
+    [Fact]
     public void SectionDotsRepresentTheBarsCut()
     {
         Host.Open();

@@ -101,3 +101,4 @@ public class EditJobTests
         Assert.Single(Host.Bars());
     }
 }
+
