@@ -94,6 +94,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 var value = f.GetValue(source);
                 if (value is Array array) f.SetValue(copy, array.Clone());
+                else if (value is SortedDictionary<string, ObjectId> sorted) f.SetValue(copy, new SortedDictionary<string, ObjectId>(sorted, sorted.Comparer));
                 else if (value != null && value.GetType().IsGenericType && (value is IList || value is IDictionary)) f.SetValue(copy, Activator.CreateInstance(value.GetType(), value));
             }
             return copy;
