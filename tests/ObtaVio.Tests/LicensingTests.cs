@@ -8,6 +8,7 @@ using Xunit;
 
 namespace ObtaVio.Tests;
 
+[Collection("Host")]
 public class LicensingTests
 {
     static string Root([System.Runtime.CompilerServices.CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..", ".."));
