@@ -54,8 +54,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             catch (OperationCanceledException) { CommandInProgress = ""; CommandCancelled?.Invoke(this, args); }
             catch (Exception) { CommandInProgress = ""; CommandFailed?.Invoke(this, args); throw; }
         }
-        /// <summary>Stand-in only: closes the drawing, raising CloseWillStart.</summary>
-        public void Close() { CloseWillStart?.Invoke(this, EventArgs.Empty); }
     }
 
     public sealed class DocumentCollection : IEnumerable
@@ -72,8 +70,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             MdiActiveDocument = d; DocumentActivated?.Invoke(this, new DocumentCollectionEventArgs(d));
             return d;
         }
-        /// <summary>Stand-in only: closes a drawing.</summary>
-        public void Remove(Document d) { DocumentToBeDestroyed?.Invoke(this, new DocumentCollectionEventArgs(d)); d.Close(); documents.Remove(d); if (MdiActiveDocument == d) MdiActiveDocument = null; }
     }
 
     public static class Application

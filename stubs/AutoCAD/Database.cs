@@ -27,9 +27,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static ObjectId Null => default;
         public bool IsNull => Object == null;
         public bool IsErased => Object != null && Object.IsErased;
-        public bool IsValid => Object != null;
         public Handle Handle => Object == null ? default : Object.Handle;
-        public Database Database => Object?.Database;
         public static bool operator ==(ObjectId a, ObjectId b) => ReferenceEquals(a.Object, b.Object);
         public static bool operator !=(ObjectId a, ObjectId b) => !(a == b);
         public override bool Equals(object obj) => obj is ObjectId id && id == this;

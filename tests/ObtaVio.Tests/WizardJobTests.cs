@@ -15,7 +15,7 @@ public class WizardJobTests
     /// <summary>Enter for every prompted field: the project defaults.</summary>
     static string[] Defaults(IEnumerable<ParameterField> fields) => fields.Where(f => f.PropertyName != "SchedulingStandard" && f.Kind != "ReadOnly").Select(_ => "").ToArray();
 
-    static List<Binding> Detail(string kind)
+    static List<Binding> Detail()
     {
         var db = Host.Document.Database; using var tr = db.TransactionManager.StartTransaction();
         return Store.Bars(tr, db).Where(b => !string.IsNullOrEmpty(b.Data.DetailId)).ToList();
@@ -26,7 +26,7 @@ public class WizardJobTests
     {
         Host.Open();
         Host.Run("SBARBEAM", Defaults(BeamInputs.Fields(new BeamParameters())).Append("0,0").ToArray());
-        var bars = Detail("beam");
+        var bars = Detail();
         Assert.NotEmpty(bars);
         Assert.Equal(bars.Count, bars.Select(b => b.Data.DetailRole).Distinct().Count());
         var db = Host.Document.Database; using var tr = db.TransactionManager.StartTransaction();
@@ -39,7 +39,7 @@ public class WizardJobTests
     {
         Host.Open();
         Host.Run("SBARSLAB", Defaults(SlabInputs.Fields(new SlabParameters())).Append("0,0").ToArray());
-        Assert.Contains(Detail("slab"), b => b.Data.DetailRole == "Bottom-X");
+        Assert.Contains(Detail(), b => b.Data.DetailRole == "Bottom-X");
     }
 
     [Fact]
@@ -51,7 +51,7 @@ public class WizardJobTests
         Host.Run("SBARWALL", Defaults(MemberInputs.Fields(new RetainingWallParameters())).Append("40000,0").ToArray());
         var db = Host.Document.Database; using var tr = db.TransactionManager.StartTransaction();
         Assert.Equal(new[] { "column", "footing", "wall" }, MemberService.Definitions(tr, db).Select(d => d.Kind));
-        Assert.Equal(3, Detail("").Select(b => b.Data.DetailId).Distinct().Count());
+        Assert.Equal(3, Detail().Select(b => b.Data.DetailId).Distinct().Count());
     }
 
     [Fact]
@@ -59,7 +59,7 @@ public class WizardJobTests
     {
         Host.Open();
         Host.Run("SBARSTAIR", new[] { "0,0" }.Concat(Defaults(StairInputs.Fields(new DogLegStairParameters()))).ToArray());
-        var bars = Detail("stair");
+        var bars = Detail();
         Assert.Contains(bars, b => b.Data.DetailRole == "Lower-Bottom" && b.Data.Quantity == 9);
         Assert.Contains(Host.Entities<MText>(), t => t.Contents.Contains("SECTION C-C"));
     }
@@ -70,6 +70,6 @@ public class WizardJobTests
         Host.Open();
         Host.Run("SBARSLAB", Defaults(SlabInputs.Fields(new SlabParameters())).Append("0,0").ToArray());
         var output = Host.Run("SBARSTANDARDIZE");
-        Assert.Matches($"Updated {Detail("slab").Count} wizard bar sets", output);
+        Assert.Matches($"Updated {Detail().Count} wizard bar sets", output);
     }
 }
