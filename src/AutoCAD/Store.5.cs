@@ -22,7 +22,7 @@ namespace ObtaVio.AutoCAD
             table.Layer = "SB-SCHEDULES";
             var cols = ScheduleService.Headers.Length;
             if (table.Rows.Count > 0 && table.Columns.Count > 0)
-                table.UnmergeCells(CellRange.Create(table, 0, 0, 0, table.Columns.Count - 1));
+                table.UnmergeCells(CellRange.Create(table, 0, 0, table.Rows.Count - 1, table.Columns.Count - 1));
             // Two rows beyond the data hold the title and headers, and one more holds the totals;
             // for example, 5 data rows give an 8-row table with totals in row 7.
             table.SetSize(rows.Count + 3, cols); table.SetRowHeight(settings.TextHeight * 2.5);

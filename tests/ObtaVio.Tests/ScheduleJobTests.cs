@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using ObtaVio.AutoCAD;
+using ObtaVio.Scheduling;
 using Xunit;
 
 namespace ObtaVio.Tests;
@@ -23,6 +24,19 @@ public class ScheduleJobTests
         var text = Enumerable.Range(0, table.Rows.Count).SelectMany(r => Enumerable.Range(0, table.Columns.Count).Select(c => table.Cells[r, c].TextString)).ToList();
         Assert.Contains("TOTAL", text);
         Assert.Contains("1", text); Assert.Contains("2", text);
+    }
+
+    [Fact]
+    public void StandardRebuildOfAReferenceGridKeepsOnlyTheTitleMerge()
+    {
+        Host.Open();
+        Host.Straight("0,0", "2000,0", "4");
+        Host.Run("SBARSCHEDULE", "5000,0");
+        Host.Run("SBARSTYLE", "Standard");
+        var table = Host.Entities<Table>().Single();
+        Assert.Equal(ScheduleService.Headers.Length, table.Columns.Count);
+        var merges = (System.Collections.IList)typeof(Table).GetField("merges", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(table);
+        Assert.Single(merges);
     }
 
     [Fact]
