@@ -1414,7 +1414,8 @@ namespace ObtaVio.AutoCAD
                 {
                     foreach (var field in fields.Where(f => f.Kind != "ReadOnly"))
                     {
-                        field.Value = Text(field.Label, field.Value);
+                        // An unchanged answer is not set again: a units field's change clears its provided value.
+                        var answer = Text(field.Label, field.Value); if (answer != field.Value) field.Value = answer;
                     }
                     values = fields.ToDictionary(f => f.Key, f => f.Normalize());
                 }

@@ -69,10 +69,13 @@ public class WizardSetEditingTests
         var bar = Host.Bars().First(b => b.Data.DetailRole == "Bottom-X").Data;
         Settings settings; var db = Host.Document.Database;
         using (var tr = db.TransactionManager.StartTransaction()) settings = Store.Settings(tr, db);
-        var answers = DetailingInputs.Fields(bar, settings).Where(f => f.Kind != "ReadOnly").Select(f => f.Key == "Fabrication detail reference" ? "DWG-7" : "").ToArray();
+        // A typed provided value survives Enter at its units prompt.
+        var fields = DetailingInputs.Fields(bar, settings).Where(f => f.Kind != "ReadOnly").ToList(); var provided = fields.First(f => f.Key.EndsWith(" provided")).Key;
+        var answers = fields.Select(f => f.Key == "Fabrication detail reference" ? "DWG-7" : f.Key == provided ? "120" : "").ToArray();
         var at = bar.DetailViews.First(v => v.Paths.Count > 0).Paths[0][0].Point;
         Host.Run("SBARDETAILCHECKS", new[] { at.X + "," + at.Y }.Concat(answers).ToArray());
         Assert.Equal("DWG-7", Host.Bars().Single(b => b.Data.DetailRole == "Bottom-X").Data.Detailing.FabricationReference);
+        Assert.Equal(120, Host.Bars().Single(b => b.Data.DetailRole == "Bottom-X").Data.Detailing.Requirements.Single(r => r.Code + " provided" == provided).Provided);
         using (var tr = db.TransactionManager.StartTransaction()) Assert.Equal("DWG-7", SlabService.Definitions(tr, db).Single().BarEdits.Single(e => e.Role == "Bottom-X").Detailing.FabricationReference);
     }
 }
