@@ -206,6 +206,10 @@ namespace ObtaVio.AutoCAD
                 // Outside the desktop the British command falls back to the prompt-driven review
                 // path.
                 if (!IsDesktop) { BritishShapeReview(); return; }
+                Desktop();
+                // Local functions keep the dialogs out of this method, so hosts without WPF run it.
+                void Desktop()
+                {
                 var defaults = DrawingSettings();
                 Bar source;
                 using (var tr = Doc.Database.TransactionManager.StartOpenCloseTransaction())
@@ -221,6 +225,7 @@ namespace ObtaVio.AutoCAD
                     ReviewBritishShape(dialog.Model.ShapeCode);
                 else
                     PlaceCodeBar(dialog.Result);
+                }
             });
         }
 
@@ -763,6 +768,10 @@ namespace ObtaVio.AutoCAD
                 DrawShape(Keyword("Generic geometric shape", "Straight L U RectangularLink CircularLink Custom", "L"));
                 return;
             }
+            Desktop();
+            // Local functions keep the dialogs out of this method, so hosts without WPF run it.
+            void Desktop()
+            {
             Bar bar;
             using (var tr = Doc.Database.TransactionManager.StartTransaction())
             {
@@ -786,6 +795,7 @@ namespace ObtaVio.AutoCAD
                 // using the picked origin and rotation.
                 built.Vertices = ObtaVio.Geometry.Shapes.Place(built.Vertices, built.Origin, built.AxisX, built.AxisY);
                 CommitBar(built);
+            }
             });
         }
 

@@ -50,6 +50,8 @@ public class BarJobTests
     public void BritishRegularShapeIsInsertedWithItsReview()
     {
         Host.Open();
+        // SBARBS hands on to SBARBSREVIEW, whose own licence check ends it here, silently.
+        Assert.Empty(Host.Run("SBARBS"));
         var fields = BritishShapeInputs.Fields(new Bar { Standard = "BS 8666:2020", Grade = "H", ShapeCode = "11", Diameter = 16, Dimensions = new() { 500, 500 } }, "11");
         var values = new System.Collections.Generic.Dictionary<string, string> { ["Specification"] = "BS4449:2005 B500B", ["Fabrication"] = "DWG-101", ["Review"] = "Checked", ["Reference"] = "Checked by AB" };
         var output = Host.RunVia("SBARBSREVIEW", "ReviewBritishShape", new[] { "Insert regular shape", "11" }.Concat(fields.Select(f => values.TryGetValue(f.Key, out var v) ? v : "")).Concat(new[] { "0,0", "" }).ToArray());
@@ -64,9 +66,7 @@ public class BarJobTests
     public void GenericShapesAndLinksArePlacedFromTheirDimensions()
     {
         Host.Open();
-        // SBARSHAPE's core-console branch: its own lambda also builds the desktop dialog.
-        Host.Call("SBARSHAPE", () => Host.Commands("DrawShape", ObtaVio.AutoCAD.Commands.Keyword("Generic geometric shape", "Straight L U RectangularLink CircularLink Custom", "L")),
-            new[] { "U" }.Concat(Input()).Concat(new[] { "600", "300", "600", "", "0,0", "" }).ToArray());
+        Host.Run("SBARSHAPE", new[] { "U" }.Concat(Input()).Concat(new[] { "600", "300", "600", "", "0,0", "" }).ToArray());
         Host.Run("SBARLINK", new[] { "CircularLink" }.Concat(Input("10")).Concat(new[] { "400", "2000,0", "" }).ToArray());
         var bars = Host.Bars().Select(b => b.Data).ToList();
         Assert.Equal(new[] { "U", "CircularLink" }, bars.Select(b => b.Shape));
