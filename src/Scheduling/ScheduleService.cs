@@ -41,10 +41,11 @@ public class ScheduleService
                 bool invalid = length.Review.StartsWith("INVALID");
                 double? radius = StandardService.IsSans(bar) && bar.ShapeCode == "51" || StandardService.IsBritish(bar) && (bar.ShapeCode == "12" || bar.ShapeCode == "67")
                     ? bar.BendRadius - bar.Diameter / 2 : null;
-                // Quantity counts every physical bar: the stored quantity times the repeated members.
-                int quantity = g.Sum(b => b.Quantity * b.MemberMultiplier);
+                // Quantity counts every physical bar: each bar's count rescaled to its member record.
+                int quantity = g.Sum(b => MemberQuantities.Total(b, settings));
                 double unitMass = Lengths.UnitMass(bar.Diameter, settings.Density), totalLength = length.CuttingLength * quantity / 1000;
                 bool review = !length.RulesApplied || !length.MaterialValid || g.Any(b => b.PlacementWarnings?.Count > 0);
+                var findings = g.SelectMany(b => DetailingChecks.Check(b, settings)).ToList();
                 return new ScheduleRow
                 {
                     Standard = bar.Standard, Member = bar.Member, Mark = bar.Mark, Shape = bar.Shape, ShapeCode = bar.ShapeCode, Grade = bar.Grade, Diameter = bar.Diameter,
@@ -52,10 +53,10 @@ public class ScheduleService
                     BendingDimensions = bar.Dimensions.ToList(), SpecifiedInternalRadius = radius, FreeDimension = bar.Detailing?.FreeDimension ?? "",
                     CuttingLength = length.CuttingLength, GeometryLength = length.GeometryLength, CalculatedLength = length.CalculatedLength, LengthBasis = length.Basis,
                     StandardRulesApplied = length.RulesApplied, StandardInputInvalid = invalid,
-                    HasErrors = invalid || length.Review.Contains("ERROR:") || !length.MaterialValid && (StandardService.IsSans(bar) || StandardService.IsBritish(bar)),
-                    NeedsReview = review, DesignCodeSelectionNeeded = (settings.DesignCode ?? "Unspecified") == "Unspecified",
-                    Quantity = quantity, MemberMultiplier = bar.MemberMultiplier, TotalLength = totalLength, UnitMass = unitMass, TotalMass = totalLength * unitMass,
-                    Remarks = string.Join("; ", g.Select(b => b.Remarks).Concat(review ? new[] { length.Review } : new string[0]).Where(r => !string.IsNullOrWhiteSpace(r)).Distinct()),
+                    HasErrors = invalid || length.Review.Contains("ERROR:") || !length.MaterialValid && (StandardService.IsSans(bar) || StandardService.IsBritish(bar)) || findings.Any(f => f.Severity == "Error"),
+                    NeedsReview = review || findings.Count > 0, DesignCodeSelectionNeeded = (settings.DesignCode ?? "Unspecified") == "Unspecified",
+                    Quantity = quantity, MemberMultiplier = MemberQuantities.Find(bar, settings)?.Quantity ?? bar.MemberMultiplier, TotalLength = totalLength, UnitMass = unitMass, TotalMass = totalLength * unitMass,
+                    Remarks = string.Join("; ", g.Select(b => ScheduleNotes.UserNotes(b.Remarks, length.Review)).Concat(review ? new[] { length.Review } : new string[0]).Append(ScheduleNotes.Findings(findings)).Where(r => !string.IsNullOrWhiteSpace(r)).Distinct()),
                     BarIds = g.Select(b => b.Id).ToList(), SketchClosed = bar.Closed, SketchVertices = bar.Vertices.ToList(),
                     Conflict = conflicts.Contains(scope(bar))
                 };

@@ -26,6 +26,42 @@ public class ScheduleJobTests
         Assert.Contains("1", text); Assert.Contains("2", text);
     }
 
+    static List<ScheduleRow> Rows() { var db = Host.Document.Database; using var tr = db.TransactionManager.StartTransaction(); return Store.Reconcile(tr, db); }
+
+    [Fact]
+    public void MemberRecordQuantityReachesTheRows()
+    {
+        Host.Open();
+        Host.Run("SBARBEAM", ObtaVio.UI.BeamInputs.Fields(new ObtaVio.Core.BeamParameters()).Where(f => f.PropertyName != "SchedulingStandard" && f.Kind != "ReadOnly")
+            .Select(f => f.Key == "Number of identical members" ? "2" : "").Append("0,0").ToArray());
+        var perMember = Host.Bars().GroupBy(b => b.Data.Member + "\n" + b.Data.Mark).ToDictionary(g => g.Key, g => g.Sum(b => b.Data.Quantity));
+        Assert.All(Rows(), r => Assert.Equal((2, 2 * perMember[r.Member + "\n" + r.Mark]), (r.MemberMultiplier, r.Quantity)));
+        // SBAREDITMEMBER's apply step: the record now counts 3 members.
+        var db = Host.Document.Database;
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            var record = Store.Settings(tr, db).Members.Single(); record.Quantity = 3;
+            MemberAssignment.Apply(tr, db, new string[0], record, true); tr.Commit();
+        }
+        Assert.All(Rows(), r => Assert.Equal((3, 3 * perMember[r.Member + "\n" + r.Mark]), (r.MemberMultiplier, r.Quantity)));
+    }
+
+    [Fact]
+    public void FailingRecordedRequirementReachesTheRemarks()
+    {
+        Host.Open();
+        Host.Run("SBARSLAB", ObtaVio.UI.SlabInputs.Fields(new ObtaVio.Core.SlabParameters()).Where(f => f.PropertyName != "SchedulingStandard").Select(_ => "").Append("0,0").ToArray());
+        var bar = Host.Bars().First(b => b.Data.DetailRole == "Bottom-X").Data;
+        var db = Host.Document.Database; ObtaVio.Core.Settings settings;
+        using (var tr = db.TransactionManager.StartTransaction()) settings = Store.Settings(tr, db);
+        var at = bar.DetailViews.First(v => v.Paths.Count > 0).Paths[0][0].Point;
+        Host.Run("SBARDETAILCHECKS", new[] { at.X + "," + at.Y }.Concat(ObtaVio.UI.DetailingInputs.Fields(bar, settings).Where(f => f.Kind != "ReadOnly").Select(f => f.Key == "COVER required" ? "100" : "")).ToArray());
+        Assert.Contains("Error: COVER: provided " + bar.Cover + " mm, required minimum 100 mm.", Assert.Single(Rows(), r => r.Mark == bar.Mark).Remarks);
+        var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
+        Host.RunVia("SBAREXPORT", "Export", new Dictionary<string, object> { ["extension"] = "csv" }, file);
+        Assert.Contains("Error: COVER: provided", File.ReadAllText(file));
+    }
+
     [Fact]
     public void StandardRebuildOfAReferenceGridKeepsOnlyTheTitleMerge()
     {

@@ -30,12 +30,12 @@ public class ScheduleTests
         var rows = new ScheduleService().Build(bars, new Settings());
         Assert.Equal(new[] { "B1", "B2", "B10" }, rows.Select(r => r.Mark));
         var b1 = rows[0];
-        // (5 + 1) bars in each of 3 members, 2 m each, 16 mm at 7850 kg/m3.
-        Assert.Equal(18, b1.Quantity);
-        Assert.Equal(6, b1.QuantityPerMember);
-        Assert.Equal(36, b1.TotalLength, 9);
+        // Quantity already holds the 3 members: 5 + 1 = 6 bars, 2 per member, 2 m each, 16 mm at 7850 kg/m3.
+        Assert.Equal(6, b1.Quantity);
+        Assert.Equal(2, b1.QuantityPerMember);
+        Assert.Equal(12, b1.TotalLength, 9);
         Assert.Equal(Math.PI * 64 * 7850 / 1e6, b1.UnitMass, 9);
-        Assert.Equal(36 * b1.UnitMass, b1.TotalMass, 9);
+        Assert.Equal(12 * b1.UnitMass, b1.TotalMass, 9);
         Assert.Equal(2, b1.BarIds.Count);
         Assert.False(b1.Conflict);
         Assert.True(b1.StandardRulesApplied);
