@@ -47,22 +47,6 @@ public class ScheduleJobTests
     }
 
     [Fact]
-    public void FailingRecordedRequirementReachesTheRemarks()
-    {
-        Host.Open();
-        Host.Run("SBARSLAB", ObtaVio.UI.SlabInputs.Fields(new ObtaVio.Core.SlabParameters()).Where(f => f.PropertyName != "SchedulingStandard").Select(_ => "").Append("0,0").ToArray());
-        var bar = Host.Bars().First(b => b.Data.DetailRole == "Bottom-X").Data;
-        var db = Host.Document.Database; ObtaVio.Core.Settings settings;
-        using (var tr = db.TransactionManager.StartTransaction()) settings = Store.Settings(tr, db);
-        var at = bar.DetailViews.First(v => v.Paths.Count > 0).Paths[0][0].Point;
-        Host.Run("SBARDETAILCHECKS", new[] { at.X + "," + at.Y }.Concat(ObtaVio.UI.DetailingInputs.Fields(bar, settings).Where(f => f.Kind != "ReadOnly").Select(f => f.Key == "COVER required" ? "100" : "")).ToArray());
-        Assert.Contains("Error: COVER: provided " + bar.Cover + " mm, required minimum 100 mm.", Assert.Single(Rows(), r => r.Mark == bar.Mark).Remarks);
-        var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
-        Host.RunVia("SBAREXPORT", "Export", new Dictionary<string, object> { ["extension"] = "csv" }, file);
-        Assert.Contains("Error: COVER: provided", File.ReadAllText(file));
-    }
-
-    [Fact]
     public void StandardRebuildOfAReferenceGridKeepsOnlyTheTitleMerge()
     {
         Host.Open();

@@ -69,13 +69,14 @@ public class WizardSetEditingTests
         var bar = Host.Bars().First(b => b.Data.DetailRole == "Bottom-X").Data;
         Settings settings; var db = Host.Document.Database;
         using (var tr = db.TransactionManager.StartTransaction()) settings = Store.Settings(tr, db);
-        // A typed provided value survives Enter at its units prompt.
+        // A typed provided value survives Enter at its units prompt; a failing COVER requirement reaches the schedule's remarks.
         var fields = DetailingInputs.Fields(bar, settings).Where(f => f.Kind != "ReadOnly").ToList(); var provided = fields.First(f => f.Key.EndsWith(" provided")).Key;
-        var answers = fields.Select(f => f.Key == "Fabrication detail reference" ? "DWG-7" : f.Key == provided ? "120" : "").ToArray();
+        var answers = fields.Select(f => f.Key == "Fabrication detail reference" ? "DWG-7" : f.Key == provided ? "120" : f.Key == "COVER required" ? "100" : "").ToArray();
         var at = bar.DetailViews.First(v => v.Paths.Count > 0).Paths[0][0].Point;
         Host.Run("SBARDETAILCHECKS", new[] { at.X + "," + at.Y }.Concat(answers).ToArray());
         Assert.Equal("DWG-7", Host.Bars().Single(b => b.Data.DetailRole == "Bottom-X").Data.Detailing.FabricationReference);
         Assert.Equal(120, Host.Bars().Single(b => b.Data.DetailRole == "Bottom-X").Data.Detailing.Requirements.Single(r => r.Code + " provided" == provided).Provided);
+        using (var tr = db.TransactionManager.StartTransaction()) Assert.Contains("Error: COVER: provided " + bar.Cover + " mm, required minimum 100 mm.", Store.Reconcile(tr, db).Single(r => r.Mark == bar.Mark).Remarks);
         using (var tr = db.TransactionManager.StartTransaction()) Assert.Equal("DWG-7", SlabService.Definitions(tr, db).Single().BarEdits.Single(e => e.Role == "Bottom-X").Detailing.FabricationReference);
     }
 }
