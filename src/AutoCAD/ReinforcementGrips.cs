@@ -186,11 +186,11 @@ public static class ReinforcementGripEditing {
    // label is shifted back by the gap so the untouched limit keeps its old position. The check is
    // skipped when no range line existed before.
    if(model.Group!=null&&!model.Group.UseTemplateShape&&(role==RebarGripRole.RangeStart||role==RebarGripRole.RangeEnd)){
-    var current=Store.Groups(tr,db).Single(g=>g.Id==owner);var range=(Line)tr.GetObject(Store.ByHandle(db,current.RangeHandle),OpenMode.ForRead);
+    var current=Store.Groups(tr,db).Single(g=>g.Id==owner);var currentRangeId=Store.ByHandle(db,current.RangeHandle);var range=currentRangeId.IsNull?null:tr.GetObject(currentRangeId,OpenMode.ForRead) as Line;
     // The fixed end is the opposite of the dragged grip: RangeFrom when the end is dragged,
     // RangeTo when the start is.
     var targetEnd=role==RebarGripRole.RangeEnd?model.RangeFrom:model.RangeTo;
-    if(targetEnd.HasValue){var actualEnd=Store.V(role==RebarGripRole.RangeEnd?range.StartPoint:range.EndPoint);var shift=targetEnd.Value-actualEnd;
+    if(targetEnd.HasValue&&range!=null){var actualEnd=Store.V(role==RebarGripRole.RangeEnd?range.StartPoint:range.EndPoint);var shift=targetEnd.Value-actualEnd;
      if(shift.Length>1e-7){var centre=(Entity)tr.GetObject(Store.ByHandle(db,current.LabelHandle),OpenMode.ForWrite);Store.SetAnnotationPosition(centre,Store.AnnotationPosition(centre)+Store.D(shift));Store.Reconcile(tr,db);}}
    }
    tr.Commit();
