@@ -98,7 +98,7 @@ namespace ObtaVio.AutoCAD {
     var rangeStart=actualLabelCenter-rangeVector*.5;var rangeEnd=actualLabelCenter+rangeVector*.5;
    group.LabelHandle=label.Handle.ToString();
    Layer(tr,db,"SB-RANGES",settings);
-   group.RangeHandle=AnnotationLine(tr,db,group.RangeHandle,group.Id,"SB-LEADERS",rangeStart,rangeEnd);
+   group.RangeHandle=AnnotationLine(tr,db,group.RangeHandle,group.Id,"SB-RANGES",rangeStart,rangeEnd);
    // Handle lists shorter than four are padded with empty entries so each piece gets its own slot.
    var pieces=group.AnnotationHandles??new List<string>(); while(pieces.Count<4)pieces.Add("");
    pieces[0]=AnnotationLine(tr,db,pieces[0],group.Id,"SB-RANGES",rangeStart-up*h*.18,rangeStart+up*h*.18);
