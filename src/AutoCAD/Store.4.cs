@@ -372,7 +372,7 @@ namespace ObtaVio.AutoCAD
                 new ObtaVio.Standards.StandardService().Configure(bar);
             }
             // Existing member bars and their labels are erased before the rebuilt bars are added.
-            foreach (var binding in Bars(tr,db).Where(b=>b.Data.GroupId==group.Id)) { Erase(tr,db,binding.Data.LabelHandle); tr.GetObject(binding.EntityId, OpenMode.ForWrite).Erase(); }
+            foreach (var binding in Bars(tr,db).Where(b=>b.Data.GroupId==group.Id)) { Erase(tr,db,binding.Data.LabelHandle); Erase(tr,db,binding.Data.LeaderHandle); tr.GetObject(binding.EntityId, OpenMode.ForWrite).Erase(); }
             foreach (var bar in bars) AddBar(tr,db,bar,settings);
             group.NeedsReview=false; SaveGroup(tr,db,group);
         }
