@@ -17,17 +17,17 @@ static void ReconcileAssemblies(AcadTransaction tr, Database db, IList<Binding> 
         // A group is erased when its owner has no bars, when an earlier group already claimed that
         // owner, or when it shares no entity with the desired set, so only one group per owner
         // survives.
-        if (!desired.ContainsKey(owner) || existing.ContainsKey(owner) || !g.GetAllEntityIds().Any(id => desired[owner].Contains(id))) { dict.UpgradeOpen(); dict.Remove(entry.Key); g.UpgradeOpen(); g.Erase(); } else existing.Add(owner, g); }
+        if (!desired.ContainsKey(owner) || existing.ContainsKey(owner) || !g.GetAllEntityIds().Any(id => desired[owner].Contains(id))) { if (!dict.IsWriteEnabled) dict.UpgradeOpen(); dict.Remove(entry.Key); g.UpgradeOpen(); g.Erase(); } else existing.Add(owner, g); }
     foreach (var item in desired) {
         // Names are "SB_" plus up to 24 upper-cased owner characters, with "_1", "_2" and so on
         // added until unused; an owner "abc" with "SB_ABC" taken becomes "SB_ABC_1".
-        if (!existing.TryGetValue(item.Key, out var g)) { var baseName="SB_"+item.Key.Substring(0,Math.Min(24,item.Key.Length)).ToUpperInvariant(); var name=baseName; for(var n=1;dict.Contains(name);n++) name=baseName+"_"+n; dict.UpgradeOpen(); g=new Group("OBTAVIO reinforcement "+item.Key,true); dict.SetAt(name,g); tr.AddNewlyCreatedDBObject(g,true); WriteEntity(tr,g,AssemblyKey,item.Key);}
+        if (!existing.TryGetValue(item.Key, out var g)) { var baseName="SB_"+item.Key.Substring(0,Math.Min(24,item.Key.Length)).ToUpperInvariant(); var name=baseName; for(var n=1;dict.Contains(name);n++) name=baseName+"_"+n; if(!dict.IsWriteEnabled) dict.UpgradeOpen(); g=new Group("OBTAVIO reinforcement "+item.Key,true); dict.SetAt(name,g); tr.AddNewlyCreatedDBObject(g,true); WriteEntity(tr,g,AssemblyKey,item.Key);}
         // Erased ids are always removed even though they never appear in the live set, so stale
         // entries do not stay in the group.
         var existingIds=g.GetAllEntityIds(); var live=new HashSet<ObjectId>(existingIds.Where(id=>!id.IsErased)); var remove=existingIds.Where(id=>id.IsErased||!item.Value.Contains(id)).ToArray(); var add=item.Value.Except(live).ToArray();
         // Opened for write only when membership or selectability changes, so unchanged groups are
         // not modified.
-        if (remove.Length!=0||add.Length!=0||!g.Selectable){g.UpgradeOpen();foreach(var id in remove)g.Remove(id);foreach(var id in add)g.Append(id);g.Selectable=true;}
+        if (remove.Length!=0||add.Length!=0||!g.Selectable){if(!g.IsWriteEnabled)g.UpgradeOpen();foreach(var id in remove)g.Remove(id);foreach(var id in add)g.Append(id);g.Selectable=true;}
         // The definition JSON is rewritten only when it differs, which avoids a write on every
         // pass.
         if(defs.TryGetValue(item.Key,out var def)){ var json=Json.Write(def); if(ReadEntity(tr,g,AssemblyDefinitionKey)!=json) WriteEntity(tr,g,AssemblyDefinitionKey,json);} }
