@@ -58,6 +58,11 @@ namespace ObtaVio.AutoCAD
                 {
                     // Return to the slab editor with the current settings intact.
                 }
+                catch (ArgumentException ex)
+                {
+                    // Report the unusable outline and return to the slab editor.
+                    Commands.Doc.Editor.WriteMessage("\n" + ex.Message);
+                }
             }
         }
 
