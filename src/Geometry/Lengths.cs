@@ -28,7 +28,7 @@ public static Distribution FitCover(double extent,double cover,double diameter,d
 var baseline=Compute(extent,cover,diameter,maximumSpacing,lockCount,quantity);
 if(lockCount)return baseline;
 // Use the fewest bars whose equal spacing does not exceed the maximum.
-int n=baseline.Usable<=1e-8?1:(int)Math.Ceiling(baseline.Usable/maximumSpacing-1e-9)+1;
+int n=baseline.Usable<=1e-8||baseline.Usable<diameter?1:(int)Math.Ceiling(baseline.Usable/maximumSpacing-1e-9)+1;
 return Compute(extent,cover,diameter,maximumSpacing,true,n);
 }
 public static Distribution Compute(double extent,double cover,double diameter,double spacing,bool lockCount=false,int quantity=0){
