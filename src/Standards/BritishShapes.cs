@@ -264,6 +264,6 @@ namespace ObtaVio.Standards {
         /// minimum, except for 12 and 67, where BendRadius is the specified radius and must be
         /// kept.
         /// </summary>
-        public static void Configure(Bar b) { Require(StandardService.IsBritish(b), "Select BS 8666:2020 first."); b.Shape = b.ShapeCode == "00" || b.ShapeCode == "01" ? "Straight" : "BS" + b.ShapeCode; b.Vertices = Geometry.Shapes.Place(CreateGeometry(b), b.Origin, b.AxisX, b.AxisY); b.Closed = false; if (b.ShapeCode != "12" && b.ShapeCode != "67") b.BendRadius = MinimumRadius(b.Diameter) + b.Diameter / 2; if (b.Detailing != null) b.Detailing.FreeDimension = Get(b.ShapeCode).FreeDimension; b.Validate(); }
+        public static void Configure(Bar b) { Require(StandardService.IsBritish(b), "Select BS 8666:2020 first."); b.Shape = b.ShapeCode == "00" || b.ShapeCode == "01" ? "Straight" : "BS" + b.ShapeCode; b.Closed = false; if (b.Detailing != null) b.Detailing.FreeDimension = Get(b.ShapeCode).FreeDimension; b.Vertices = Geometry.Shapes.Place(CreateGeometry(b), b.Origin, b.AxisX, b.AxisY); if (b.ShapeCode != "12" && b.ShapeCode != "67") b.BendRadius = MinimumRadius(b.Diameter) + b.Diameter / 2; b.Validate(); }
     }
 }
