@@ -212,7 +212,7 @@ public class StandardService
             };
         }
         // Code 54 turns left then right, so the second corner has a negative bulge.
-        return new List<Vertex> { new Vertex(new V3(0, A - d / 2, 0)), new Vertex(new V3(0, r, 0), g), new Vertex(new V3(r, 0, 0)), new Vertex(new V3(C - d - r, 0, 0), -g), new Vertex(new V3(C - d, -r, 0)), new Vertex(new V3(C - d, -B + d / 2, 0)) };
+        return new List<Vertex> { new Vertex(new V3(0, A - d / 2, 0)), new Vertex(new V3(0, r, 0), g), new Vertex(new V3(r, 0, 0)), new Vertex(new V3(B - d - r, 0, 0), -g), new Vertex(new V3(B - d, -r, 0)), new Vertex(new V3(B - d, -C + d / 2, 0)) };
     }
     public void Configure(Bar bar)
     {
