@@ -14,6 +14,9 @@ namespace ObtaVio.Legacy
 {
     static class Dependencies
     {
+        static readonly System.Collections.Generic.Dictionary<string, System.Reflection.Assembly> loaded =
+            new System.Collections.Generic.Dictionary<string, System.Reflection.Assembly>();
+
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void Initialize()
         {
@@ -27,15 +30,22 @@ namespace ObtaVio.Legacy
             System.Reflection.AssemblyName name = new System.Reflection.AssemblyName(args.Name);
             // For example, a request for "Foo" looks for "ObtaVio.Legacy.Dependencies.Foo.dll".
             string resource = "ObtaVio.Legacy.Dependencies." + name.Name + ".dll";
-            using var stream = typeof(Dependencies).Assembly.GetManifestResourceStream(resource);
-            // Returning null leaves the request unresolved for other handlers or the host.
-            if (stream == null)
-                return null;
-            using var buffer = new System.IO.MemoryStream();
-            stream.CopyTo(buffer);
-            var assembly = System.Reflection.Assembly.Load(buffer.ToArray());
-            // Rejects an embedded library whose identity does not satisfy the requested name.
-            return System.Reflection.AssemblyName.ReferenceMatchesDefinition(name, assembly.GetName()) ? assembly : null;
+            lock (loaded)
+            {
+                if (!loaded.TryGetValue(resource, out var assembly))
+                {
+                    using var stream = typeof(Dependencies).Assembly.GetManifestResourceStream(resource);
+                    // Returning null leaves the request unresolved for other handlers or the host.
+                    if (stream == null)
+                        return null;
+                    using var buffer = new System.IO.MemoryStream();
+                    stream.CopyTo(buffer);
+                    assembly = System.Reflection.Assembly.Load(buffer.ToArray());
+                    loaded[resource] = assembly;
+                }
+                // Rejects an embedded library whose identity does not satisfy the requested name.
+                return System.Reflection.AssemblyName.ReferenceMatchesDefinition(name, assembly.GetName()) ? assembly : null;
+            }
         }
     }
 }
