@@ -145,8 +145,9 @@ namespace ObtaVio.UI
                             // r = 1, a semicircle.
                             double r = (b.Point - a.Point).Length * (1 + a.Bulge * a.Bulge) / (4 * Math.Abs(a.Bulge)) * scale;
                             // A bulge larger than 1 in magnitude means the arc spans more than
-                            // 180°. A positive bulge runs counterclockwise.
-                            c.ArcTo(proj(b.Point), new Size(r, r), 0, Math.Abs(a.Bulge) > 1, a.Bulge > 0 ? SweepDirection.Counterclockwise : SweepDirection.Clockwise, true, false);
+                            // 180°. A positive bulge runs counterclockwise, which the flipped Y
+                            // shows clockwise.
+                            c.ArcTo(proj(b.Point), new Size(r, r), 0, Math.Abs(a.Bulge) > 1, a.Bulge > 0 ? SweepDirection.Clockwise : SweepDirection.Counterclockwise, true, false);
                         }
                     }
                 }
