@@ -30,7 +30,7 @@ public string Grade{get{return selected==null?"":selected.Grade;}set{if(selected
 /// code. Choosing BS 8666 maps a straight bar to code 00 with a single length, and any other shape
 /// to special code 99.
 /// </summary>
-public string Standard{get{return selected==null?"Geometry only":selected.Standard;}set{if(selected!=null){if(value=="Geometry only"&&StandardService.IsSans(selected)){selected.Shape="Custom";selected.ShapeCode="UNVERIFIED";selected.Dimensions.Clear();}selected.Standard=value;if(value=="BS 8666:2020"){selected.ShapeCode=selected.Shape=="Straight"?"00":"99";if(selected.Shape=="Straight")selected.Dimensions=new List<double>{Lengths.BarLength(selected)};}Notify("");}}}
+public string Standard{get{return selected==null?"Geometry only":selected.Standard;}set{if(selected!=null){if(selected.Standard!=value)shapeInputs.Clear();if(value=="Geometry only"&&StandardService.IsSans(selected)){selected.Shape="Custom";selected.ShapeCode="UNVERIFIED";selected.Dimensions.Clear();}selected.Standard=value;if(value=="BS 8666:2020"){selected.ShapeCode=selected.Shape=="Straight"?"00":"99";if(selected.Shape=="Straight")selected.Dimensions=new List<double>{Lengths.BarLength(selected)};}Notify("");}}}
 /// <summary>
 /// The outgoing code's inputs are saved before the code changes, so switching back to it restores
 /// them. Saving happens only for recognised codes while insertion defaults are on.
