@@ -77,7 +77,7 @@ namespace ObtaVio.UI
                     if (Math.Abs(bulge) < 1e-9) { g.LineTo(b, true, false); continue; }
                     double chord = (b - a).Length, radius = chord * (1 + bulge * bulge) / (4 * Math.Abs(bulge));
                     // The screen's Y runs down, so a counter-clockwise bulge turns clockwise here.
-                    g.ArcTo(b, new Size(radius, radius), 0, Math.Abs(bulge) > 1, bulge > 0 ? SweepDirection.Counterclockwise : SweepDirection.Clockwise, true, false);
+                    g.ArcTo(b, new Size(radius, radius), 0, Math.Abs(bulge) > 1, bulge > 0 ? SweepDirection.Clockwise : SweepDirection.Counterclockwise, true, false);
                 }
             }
             dc.DrawGeometry(null, new Pen(Brushes.SteelBlue, 2), geometry);
