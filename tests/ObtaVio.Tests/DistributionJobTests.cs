@@ -32,6 +32,7 @@ public class DistributionJobTests
         var bars = Host.Bars();
         Assert.Equal(7, bars.Count);
         Assert.Single(bars.Select(b => b.Data.GroupId).Distinct());
+        Assert.Single(Host.Entities<Line>(), l => l.Layer == "SB-RANGES" && l.StartPoint.DistanceTo(l.EndPoint) > 500);
         Host.Run("SBARSTEP", Input.Concat(new[] { "0,5000", "1000,5000", "0,7000", "", "150", "", "3000", "" }).ToArray());
         var stepped = Host.Bars().Where(b => b.Data.GroupId != bars[0].Data.GroupId).Select(b => b.Data).ToList();
         Assert.Equal(7, stepped.Count);

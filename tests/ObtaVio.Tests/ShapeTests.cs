@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ObtaVio.Core;
 using ObtaVio.Geometry;
 using ObtaVio.Standards;
@@ -26,6 +27,15 @@ public class ShapeTests
     }
 
     [Fact]
+    public void SansCode54RunsBBetweenItsBends()
+    {
+        var bar = new Bar { Standard = StandardService.Sans, ShapeCode = "54", Shape = "Z", Grade = "Y", Diameter = 12, BendRadius = 42, Dimensions = new() { 300, 600, 200 } };
+        var end = new StandardService().CreateGeometry(bar).Last().Point;
+        // The far leg starts B - d along and drops C - d/2.
+        Assert.Equal((588.0, -194.0), (end.X, end.Y));
+    }
+
+    [Fact]
     public void BritishShape11IsCutUpTo25()
     {
         var bar = new Bar { Standard = StandardService.British, ShapeCode = "11", Grade = "H", Diameter = 12, Dimensions = new() { 400, 300 } };
@@ -35,6 +45,10 @@ public class ShapeTests
         Assert.True(length.RulesApplied, length.Review);
         Assert.Equal(676, BritishShapes.FormulaLength(bar), 6);
         Assert.Equal(700, length.CuttingLength, 6);
+        // Recoded as a U bar, its free dimension follows the new code.
+        bar.ShapeCode = "21"; bar.Dimensions = new() { 300, 400, 300 };
+        BritishShapes.Configure(bar);
+        Assert.Equal(("BS21", "C"), (bar.Shape, bar.Detailing.FreeDimension));
     }
 
     [Fact]
@@ -48,6 +62,8 @@ public class ShapeTests
         Assert.Equal(8, fitted.Count);
         Assert.Equal(934 / 7.0, fitted.ActualSpacing, 6);
         Assert.Throws<ArgumentException>(() => Distribution.Compute(40, 25, 16, 150));
+        // 80 - 66 = 14 usable, narrower than a bar: one bar fits.
+        Assert.Equal(1, Distribution.FitCover(80, 25, 16, 150).Count);
     }
 
     [Fact]
