@@ -503,7 +503,8 @@ public static partial class MemberDetail
         double width = p.Toe + p.StemThickness + p.Heel, top = p.BaseThickness + p.StemHeight;
         double scale = p.DrawingScale * 2.5, gap = Math.Max(1800, 16 * scale);
         // Elevations sit to the right of the section; the exposed elevation and the plan sit
-        // below, each one gap away.
+        // below, each one gap away. RetainingWallPresentation moves each view back by these
+        // offsets before laying the views out.
         double elevationX = width + gap, exposedY = -top - gap, planY = -width - gap;
         Rect(scene, 0, 0, width, p.BaseThickness);
         Rect(scene, p.Toe, p.BaseThickness, p.StemThickness, p.StemHeight);

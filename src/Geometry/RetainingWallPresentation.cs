@@ -27,7 +27,7 @@ namespace ObtaVio.Geometry {
         public static void Apply(StairScene scene, RetainingWallParameters p) {
             if (p.PlanDisplay != "Representative" && p.PlanDisplay != "All") throw new ArgumentException("Choose Representative or All for reinforcement display.");
             double h = p.DrawingScale * 2.5, height = p.Toe+p.StemThickness+p.Heel, top = p.BaseThickness+p.StemHeight;
-            double gap = Math.Max(1800, 16*h), x2 = height+gap, x3 = -top-gap, x4 = -height-gap;
+            double gap = Math.Max(1800, 16*h), elevationX = height+gap, exposedY = -top-gap, planY = -height-gap;
             // Keeps the first two strokes and everything from the eighth on; the five strokes
             // between them are dropped from the section, so the order of strokes in the incoming
             // scene has to stay fixed.
@@ -43,7 +43,7 @@ namespace ObtaVio.Geometry {
                 // Each role is moved by its own offset, so the retained and exposed faces come out
                 // overlaid on the stem elevation and the base plan lands on the top or bottom plan
                 // frame. Shift later places the finished views side by side.
-                if (role == "Retained face elevation") Move(v,new V3(-x2,0,0)); else if (role == "Exposed face elevation") Move(v,new V3(-x2,-x3,0)); else if (role == "Base plan") Move(v,new V3(0,-x4,0));
+                if (role == "Retained face elevation") Move(v,new V3(-elevationX,0,0)); else if (role == "Exposed face elevation") Move(v,new V3(-elevationX,-exposedY,0)); else if (role == "Base plan") Move(v,new V3(0,-planY,0));
                 // These roles are redrawn as one projected line or dot per bar, placed at
                 // DISTRIBUTION_FIRST + i * Spacing. For example, first = 50 and spacing = 200 give
                 // stations 50, 250, 450 and so on.
