@@ -137,8 +137,7 @@ public sealed class GuidedStairPicking:IStairFlightPickInput,IDisposable
     // The lower end is kept across a failed upper pick, so only the upper end is asked for again.
     known??=Point(StairPickStep.SectionLowerEnd,plan,null);
     var second=Point(StairPickStep.SectionUpperEnd,plan,null);
-    var two=StairPickGeometry.ReadSection([new(){Start=known.Value,End=second}],[],(known.Value+second)*.5);
-    return two;
+    return StairPickGeometry.ReadSection([new(){Start=known.Value,End=second}],[],(known.Value+second)*.5);
    }
    catch(StairPickBackException)
    {

@@ -67,8 +67,7 @@ public static class Ribbon
     static RibbonButton Button(string label, string command, string description, bool large, string icon = null)
     {
         // Give each control an explicit command-specific Id.
-        var button = new RibbonButton { Id = "OBTAVIO_" + command + "_" + label.Replace("\n", "_").Replace(" ", "_"), Text = label, ShowText = true, ShowImage = true, Size = large ? RibbonItemSize.Large : RibbonItemSize.Standard, Orientation = large ? Orientation.Vertical : Orientation.Horizontal, Image = RibbonIcons.Small(icon ?? command), LargeImage = RibbonIcons.Create(icon ?? command), ToolTip = new RibbonToolTip { Title = label.Replace('\n',' '), Content = description + "\nCommand: " + command }, CommandParameter = command, CommandHandler = Handler };
-        return button;
+        return new RibbonButton { Id = "OBTAVIO_" + command + "_" + label.Replace("\n", "_").Replace(" ", "_"), Text = label, ShowText = true, ShowImage = true, Size = large ? RibbonItemSize.Large : RibbonItemSize.Standard, Orientation = large ? Orientation.Vertical : Orientation.Horizontal, Image = RibbonIcons.Small(icon ?? command), LargeImage = RibbonIcons.Create(icon ?? command), ToolTip = new RibbonToolTip { Title = label.Replace('\n',' '), Content = description + "\nCommand: " + command }, CommandParameter = command, CommandHandler = Handler };
     }
     static void Large(RibbonPanelSource panel, string label, string command, string description) => panel.Items.Add(Button(label, command, description, true));
     /// <summary>
