@@ -81,7 +81,7 @@ namespace ObtaVio.Scheduling
                     add("Table 1 / 5.7", b.Id, measured.Review);
                 // The longer of geometry and cutting length counts; for example, 13000 mm passes
                 // and 13001 mm does not.
-                if (Math.Max(measured.GeometryLength, measured.CuttingLength) > 13000)
+                if (Math.Max(measured.GeometryLength, measured.CuttingLength) > Settings.MaximumBarLength)
                     add("Project maximum / 4.1.5", b.Id, "Bar exceeds the project maximum of 13,000 mm; separate bars with designed laps or couplers are required.");
             }
             try

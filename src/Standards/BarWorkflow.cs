@@ -46,7 +46,7 @@ namespace ObtaVio.Standards { public static class BarWorkflow {
     bottom=cover?b.Cover:0;b.Origin=start+direction*(bottom-outside)-across*lowest;new StandardService().Configure(b);
     // Both the geometric and cutting lengths are held to 13,000 mm; the small tolerance lets an
     // exact 13,000 pass.
-    var code=new StandardService().Evaluate(b,new Settings());if(!code.RulesApplied)throw new ArgumentException(code.Review);if(Math.Max(code.GeometryLength,code.CuttingLength)>13000+1e-6)throw new ArgumentException("Cutting length exceeds 13,000 mm. Detail separate bars with specified laps or couplers.");
+    var code=new StandardService().Evaluate(b,new Settings());if(!code.RulesApplied)throw new ArgumentException(code.Review);if(Math.Max(code.GeometryLength,code.CuttingLength)>Settings.MaximumBarLength+1e-6)throw new ArgumentException("Cutting length exceeds 13,000 mm. Detail separate bars with specified laps or couplers.");
     return b;
   }
 

@@ -76,7 +76,7 @@ namespace ObtaVio.UI
                 LengthEvaluation evaluation = new StandardService().Evaluate(b, new Settings());
                 // The longer of geometry and cutting length must not exceed 13,000 mm; the check
                 // runs only when the shape is generated.
-                if (Math.Max(evaluation.GeometryLength, evaluation.CuttingLength) > 13000)
+                if (Math.Max(evaluation.GeometryLength, evaluation.CuttingLength) > Settings.MaximumBarLength)
                     throw new ArgumentException("Cutting length exceeds 13,000 mm. Detail designed laps/couplers on separate bars.");
             }
             return b;
