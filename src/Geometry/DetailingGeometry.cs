@@ -56,8 +56,9 @@ public static class DetailingGeometry
                 var topBars = main.Where(v => v.Location == "TOP").ToList();
                 var bottomBars = main.Where(v => v.Location == "BOTTOM").ToList();
                 double effectiveDepth = depth;
-                // Top bar Y is taken as the depth from the top face, bottom bar Y as height above
-                // the soffit; the smaller lever arm wins and depth is the upper bound.
+                // Bar Y is the height above the soffit: a top bar's Y is its lever arm from the
+                // soffit, a bottom bar's is depth less Y from the top face; the smaller lever arm
+                // wins and depth is the upper bound.
                 if (topBars.Count > 0) effectiveDepth = Math.Min(effectiveDepth, topBars.Min(v => v.Vertices[0].Point.Y));
                 if (bottomBars.Count > 0) effectiveDepth = Math.Min(effectiveDepth, depth - bottomBars.Max(v => v.Vertices[0].Point.Y));
                 if (effectiveDepth > 0) b.DetailingMetrics["EFFECTIVE_DEPTH"] = effectiveDepth;
