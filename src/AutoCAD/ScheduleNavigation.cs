@@ -1,14 +1,8 @@
-using Autodesk.AutoCAD.Runtime;
-using ObtaVio.Core;
-using ObtaVio.Geometry;
 using ObtaVio.Scheduling;
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using AcAp = Autodesk.AutoCAD.ApplicationServices.Application;
 using AcDb = Autodesk.AutoCAD.DatabaseServices;
-using AcEd = Autodesk.AutoCAD.EditorInput;
-using AcGi = Autodesk.AutoCAD.GraphicsInterface;
 using AcGe = Autodesk.AutoCAD.Geometry;
 using AcRx = Autodesk.AutoCAD.Runtime;
 
