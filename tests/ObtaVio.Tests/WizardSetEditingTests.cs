@@ -79,4 +79,20 @@ public class WizardSetEditingTests
         using (var tr = db.TransactionManager.StartTransaction()) Assert.Contains("Error: COVER: provided " + bar.Cover + " mm, required minimum 100 mm.", Store.Reconcile(tr, db).Single(r => r.Mark == bar.Mark).Remarks);
         using (var tr = db.TransactionManager.StartTransaction()) Assert.Equal("DWG-7", SlabService.Definitions(tr, db).Single().BarEdits.Single(e => e.Role == "Bottom-X").Detailing.FabricationReference);
     }
+
+    [Fact]
+    public void ADeclaredAggregateFailsBarsCloserThanItAllows()
+    {
+        Host.Open();
+        Host.Run("SBARCODE", "SANS");
+        Host.Run("SBARBEAM", BeamInputs.Fields(new BeamParameters()).Where(f => f.PropertyName != "SchedulingStandard").Select(f => f.PropertyName == "BottomCount" ? "4" : "").Append("0,0").ToArray());
+        var bar = Host.Bars().Single(b => b.Data.DetailRole == "Bottom-Continuous").Data;
+        Settings settings; var db = Host.Document.Database;
+        using (var tr = db.TransactionManager.StartTransaction()) settings = Store.Settings(tr, db);
+        var answers = DetailingInputs.Fields(bar, settings).Where(f => f.Kind != "ReadOnly").Select(f => f.Key == "Maximum aggregate size mm" ? "40" : "").ToArray();
+        var at = bar.DetailViews.First(v => v.Paths.Count > 0).Paths[0][0].Point;
+        Host.Run("SBARDETAILCHECKS", new[] { at.X + "," + at.Y }.Concat(answers).ToArray());
+        // The set's own checks show the 36 mm gap between the four bottom bars against max(20, 40 + 5).
+        Assert.StartsWith("Fail: Provided 36.257 mm; minimum 45 mm", DetailingInputs.Fields(Host.Bars().Single(b => b.Data.DetailRole == "Bottom-Continuous").Data, settings).Single(f => f.Key == "Automatic.CLEAR_SPACING").Value);
+    }
 }
