@@ -143,15 +143,16 @@ namespace ObtaVio.Export
                     x.WriteEndElement();
                 }
                 x.WriteEndElement();
-                x.WriteStartElement("mergeCells", Ns);
+                // The schema needs at least one mergeCell, so mergeCells is written only when a row
+                // merges.
+                if (schedule.Rows.Any(r => r.Merge)) x.WriteStartElement("mergeCells", Ns);
                 // Merged rows span from column A to the last column on their own row number, which
                 // is one-based to match the row r attribute.
                 foreach (var item in schedule.Rows.Select((r, i) => new { Row = r, Index = i + 1 }).Where(v => v.Row.Merge))
                 {
                     x.WriteStartElement("mergeCell", Ns); x.WriteAttributeString("ref", "A" + item.Index + ":" + end + item.Index); x.WriteEndElement();
                 }
-                // An empty mergeCells element is written even when no row merges.
-                x.WriteEndElement(); End(x);
+                if (schedule.Rows.Any(r => r.Merge)) x.WriteEndElement(); End(x);
             }
         }
         private static string Styles()
